@@ -841,7 +841,7 @@ internal static class Fight
                 p = aim + Vector3.down * Mathf.Min(fall, 0.5f * gravity * r * r);
             }
             var seg = p - prev;
-            if (seg.sqrMagnitude > 1e-6f && Physics.SphereCast(prev, 0.25f, seg.normalized, out var h, seg.magnitude, mask, QueryTriggerInteraction.Ignore))
+            if (i < steps && seg.sqrMagnitude > 1e-6f && Physics.SphereCast(prev, 0.25f, seg.normalized, out var h, seg.magnitude, mask, QueryTriggerInteraction.Ignore))
             {
                 // The stop is pulled back 0.05 m from the hit so the body rests just short of the
                 // surface instead of inside it.

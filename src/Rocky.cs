@@ -541,7 +541,7 @@ namespace RockyCompanion
 
         /// <summary>Moves him toward a point along a path, running or walking.
         /// If there's no way through, he warps behind <paramref name="p"/>.</summary>
-        internal void WalkTo(Vector3 goal, float speed, float dt, PlayerControllerB p)
+        internal void WalkTo(Vector3 goal, float speed, float dt, PlayerControllerB p = null)
             => MoveTowards(goal, speed, dt, p);
 
         /// <summary>Puts him somewhere and holds him there. There is no pathing

@@ -85,7 +85,7 @@ internal sealed class Senses
         _lastSaid = Time.time;
         _next = Time.time + 0.5f;
         Count++; LastWord = word; Voice.NoteLocal(warning: true);
-        rocky.Speak(word, Random.Range(0, int.MaxValue), fixedPitch: true, weighty: dogs);
+        rocky.Speak(word, Random.Range(0, int.MaxValue), warning: true, quiet: dogs);
     }
 
     /// <summary>Enemies that always get the "danger" warning.</summary>

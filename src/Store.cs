@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using BepInEx.Configuration;
 using GameNetcodeStuff;
+using HarmonyLib;
 using LethalLib.Modules;
 using UnityEngine;
 

@@ -1,0 +1,4 @@
+// Stand-in for Unity.Collections' Allocator (Unity package, not available here).
+namespace Unity.Collections;
+
+public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
