@@ -206,5 +206,6 @@ public static class Host
             Console.WriteLine($"rocky: {r.Mode}, target {r.Target}, at {P(r.transform.position)}{(r.InShip ? " in the ship" : "")}, HP {Tactics.Hp:F0}, carries {items}");
         }
         Console.WriteLine(FormattableString.Invariant($"you: at {P(Me.transform.position)}, insanity {Me.insanityLevel:F2}, hover \"{Tip()}\""));
+        foreach (string l in Enemies.Status()) Console.WriteLine(l);
     }
 }

@@ -1086,7 +1086,7 @@ namespace RockyCompanion
                 if (Flat(_path[k] - pos).magnitude > 1.2f) break;
                 if (_path[k].y > _path[top].y) top = k;
             }
-            float rise = _path[top].y - pos.y;
+            float rise = Flat(_path[top] - pos).magnitude <= 1.2f ? _path[top].y - pos.y : 0f;
             if (rise > 0.8f)
             {
                 int aim = top;

@@ -151,10 +151,10 @@ internal static class Tactics
                 r.FaceTowards(_ai.transform.position, dt);
                 return true;
             case Plan.LeadOut: return DoLeadOut(r, p, dt);
-            case Plan.Flea: return DoFlea(r, p, dt);
+            case Plan.Flea: return DoFlea(r, dt);
             case Plan.Stare: return DoStare(r, dt);
             case Plan.Guard: return DoGuard(r, p, dt);
-            case Plan.Mine: return DoMine(r, p, dt);
+            case Plan.Mine: return DoMine(r, dt);
         }
         return false;
     }
@@ -252,13 +252,13 @@ internal static class Tactics
         var door = _ai.currentBehaviourStateIndex >= 1 ? Rocky.NearestDoor(r.transform.position, false) : null;
         if (door == null) { Drop(); return false; }
         var goal = door.entrancePoint.position;
-        if (FlatDist(r.transform.position, goal) > 1f) r.WalkTo(goal, Speed(true), dt, p);
+        if (FlatDist(r.transform.position, goal) > 1f) r.WalkTo(goal, Speed(true), dt);
         else r.FaceTowards(p.transform.position, dt);
         return true;
     }
 
     /// <summary>Runs to whoever has the flea on their head and knocks it off with a short stun.</summary>
-    private static bool DoFlea(Rocky r, PlayerControllerB p, float dt)
+    private static bool DoFlea(Rocky r, float dt)
     {
         var c = (CentipedeAI)_ai;
         var who = c.clingingToPlayer;
@@ -266,7 +266,7 @@ internal static class Tactics
         var at = who.transform.position;
         if (FlatDist(r.transform.position, at) > 1.6f || Mathf.Abs(at.y - r.transform.position.y) > 1.6f)
         {
-            r.WalkTo(at, Speed(true), dt, p);
+            r.WalkTo(at, Speed(true), dt);
             return true;
         }
         r.FaceTowards(at, dt);
@@ -300,7 +300,7 @@ internal static class Tactics
     }
 
     /// <summary>Waits until everyone alive is clear of the mine, walks onto it and sets it off.</summary>
-    private static bool DoMine(Rocky r, PlayerControllerB p, float dt)
+    private static bool DoMine(Rocky r, float dt)
     {
         if (!MineArmed(_mine)) { Drop(); return false; }
         var at = _mine.transform.position;
@@ -313,7 +313,7 @@ internal static class Tactics
         }
         if (FlatDist(r.transform.position, at) > 0.4f)
         {
-            r.WalkTo(at, Plugin.WalkSpeed.Value, dt, p);
+            r.WalkTo(at, Plugin.WalkSpeed.Value, dt);
             return true;
         }
         _mine.ExplodeMineServerRpc();

@@ -33,6 +33,8 @@ public sealed class Game
         Enemies.Clear();
         StandIn.LoadScene();
         foreach (var kv in Host.Plugin.Config) kv.Value.BoxedValue = kv.Value.DefaultValue;
+        // The Give key's binding is built from its setting at start; a rebind in a test is undone here.
+        Keys.Set(Plugin.GiveKey.Value);
         Moon.Open();
         // The upgrade list is the game's asset: a new game starts with nothing bought.
         foreach (var u in StartOfRound.Instance.unlockablesList.unlockables) u.hasBeenUnlockedByPlayer = false;

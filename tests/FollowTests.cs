@@ -113,6 +113,17 @@ public class FollowTests
     }
 
     [Fact]
+    public void FacilityDoor_TooFarToRunIn6s_HeWarpsToYourSide()
+    {
+        // From the far corner the door is ~60 m away (over 8 s at a run).
+        Following("-17 0 17");
+        _g.Run("at 0 -100 -11", "frames 330");
+        Assert.True(R.transform.position.y > -1f, "still outside, running");
+        _g.Run("frames 60");
+        Assert.True(R.transform.position.y < -99f, $"inside at {R.transform.position}");
+    }
+
+    [Fact]
     public void Mourning_GoesToTheBody_SaysSad_ThenFollowsTheNearestLivingPlayer()
     {
         Following("0 0 -10");
@@ -202,6 +213,18 @@ public class FollowTests
         string log = _g.Run("at 35 4 -13", "frames 150");
         Assert.Contains("Rocky: no path to the player, warping.", log);
         Assert.Equal(4f, R.transform.position.y, 2);
+    }
+
+    [Fact]
+    public void Following_StuckFor4s_WarpsToYou()
+    {
+        // You on a 3.5 m block (too high to climb), 0.3 m in from its edge: his path ends at its foot,
+        // under 4 m from you (not a bad path) but beyond the follow distance, so he stands wanting to move.
+        Following("-13 0 -6");
+        Box(new Vector3(-15f, 0f, -15f), new Vector3(-11f, 3.5f, -11f));
+        string log = _g.Run("at -13 3.5 -11.3", "frames 180");
+        Assert.DoesNotContain("warp", log);
+        Assert.Contains("Rocky: stuck, warping to the player.", _g.Run("frames 180"));
     }
 
     // TryTraverse from `pos` along a path to `corner`: what he does, as logged.

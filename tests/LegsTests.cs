@@ -63,6 +63,7 @@ public class LegsTests
     public void FeetStayPlantedAndStepInTurnAsHeFollows()
     {
         Following();
+        _game.Run("frames 60");   // standing up from sleep's fold
         for (int f = 0; f < 180 && Feet().Any(l => l.stepping); f++) _game.Run("frames 1");
         var still = Feet();
         for (int i = 0; i < 5; i++)

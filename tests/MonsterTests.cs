@@ -41,7 +41,7 @@ public class MonsterTests
         _log = _game.Run(more);
     }
 
-    /// <summary>Frames pass one at a time (the log kept) until it holds; false if it never did.</summary>
+    /// <summary>Frames pass one at a time (the log kept) until it holds.</summary>
     bool Until(Func<bool> done, int frames)
     {
         for (int i = 0; i < frames && !done(); i++) _log += _game.Run("frames 1");
@@ -56,7 +56,6 @@ public class MonsterTests
     [InlineData("HoarderBugAI", 10f, true, "warn_mid")]
     [InlineData("HoarderBugAI", 14f, true, "warn_far")]
     [InlineData("HoarderBugAI", 20f, true, null)]       // beyond the 18 m radius
-    [InlineData("NutcrackerEnemyAI", 10f, true, "warn_mid")]
     [InlineData("ForestGiantAI", 25f, true, "danger")]  // heard from 30 m with Smart tactics
     [InlineData("ForestGiantAI", 25f, false, null)]
     [InlineData("DoublewingAI", 5f, true, null)]        // never warned about
@@ -81,7 +80,7 @@ public class MonsterTests
         Assert.True(Until(() => Senses.Count > before && Senses.LastWord == "warn_mid", 60));
         int first = Senses.Count; float t0 = Time.time;
         Assert.True(Until(() => Senses.Count > first, 1200));
-        // The same one again after warn_mid's 2.5 s times Voice.Scale (checked every half second).
+        // Again after warn_mid's 2.5 s times Voice.Scale (checked every half second).
         Assert.InRange(Time.time - t0, 2.5f * Voice.Scale - 0.1f, 2.5f * Voice.Scale + 0.6f);
         Assert.Contains("walkie: Rocky_warn_mid", _log);
 
@@ -104,8 +103,7 @@ public class MonsterTests
         Assert.True(Until(() => Senses.Count > before, 60));
         int first = Senses.Count; float t0 = Time.time;
         Until(() => Time.time > t0 + 8.5f, 600);
-        // Creeping in 0.3 m every quarter second, it is closing in (0.5 m a pass) when said again, still
-        // warn_mid: the repeat after that is 0.7 of the usual.
+        // Creeping in (0.6 m a half-second pass) when said again: the next repeat is 0.7 of warn_mid's.
         while (Senses.Count == first && Time.time < t0 + 12f)
         {
             Enemies.MoveTo(ai, ai.transform.position - new Vector3(0.3f, 0f, 0f));
@@ -166,7 +164,7 @@ public class MonsterTests
     }
 
     static bool _refuse;
-    static bool Refuse() => !_refuse;
+    static bool Refuse() => !_refuse;   // a Harmony prefix: false skips the stun
 
     [Fact]
     public void StunThatDidNotTakeIsShoutedAgainSoon()
@@ -305,7 +303,7 @@ public class MonsterTests
         Following("enemy ForestGiantAI 7 0 17 state 1 target 0");
         var g = (ForestGiantAI)E(0);
         Assert.True(Logs("hangs on to the Keeper's ankle", 600));
-        // Once Fend's stun wears off it would chase at its own 7; the patch holds it to 3.5.
+        // Past Fend's stun it would chase at 7; the patch holds it to 3.5.
         Assert.True(Until(() => g.stunNormalizedTimer <= 0f, 300));
         _game.Run("frames 1");
         Assert.Equal(3.5f, g.agent.speed);

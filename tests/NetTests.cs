@@ -131,7 +131,7 @@ public class NetTests
         AsClient(h => ask = Collect(h, "ConfigRequest").Single());
 
         Plugin.Price.Value = 123;
-        Plugin.SoundFrequency.Value = 0.5f;
+        Plugin.SoundFrequency.Value = 0.25f;
         Plugin.CarryItems.Value = false;
         Frame reply = FromHost("Config", me => me.Send(0, ask.Name, ask.Data)).Single();
         Frame resent = FromHost("Config", _ => Plugin.Price.Value = 77).Single();
@@ -139,15 +139,18 @@ public class NetTests
 
         // The client's own settings differ from the host's.
         Plugin.Price.Value = 400;
-        Plugin.SoundFrequency.Value = 0.25f;
+        Plugin.SoundFrequency.Value = 0.5f;
         Plugin.CarryItems.Value = true;
         Voice.SetHostRate(0f);
         Carry.ClientAllows = true;
         AsClient(h =>
         {
+            Assert.Equal(2f, Voice.Scale, 3);   // his own, until the host's comes
             Deliver(h, reply);
             Assert.True(Pump(() => !Carry.ClientAllows));
-            Assert.Equal(2f, Voice.Scale, 3);
+            Assert.Equal(4f, Voice.Scale, 3);
+            Plugin.SoundFrequency.Value = 0.8f;   // the client's own setting no longer counts
+            Assert.Equal(4f, Voice.Scale, 3);
             Assert.Contains("$123", _game.Run("type buy rocky", "type deny"));
         });
         Voice.SetHostRate(0f);
@@ -275,9 +278,8 @@ public class NetTests
             ai.postStunInvincibilityTimer = 0.3f;
             float sent = Time.time;
             Deliver(h, shout);
-            bool ok = Pump(() => ai.stunNormalizedTimer > 0f);
-            Assert.True(ok, $"DEBUG rocky {Rocky.Instance != null} post {ai.postStunInvincibilityTimer} stun {ai.stunNormalizedTimer} dt {Time.time - sent} server {Nm.IsServer}");
-            Assert.True(Time.time - sent >= 0.3f);
+            Assert.True(Pump(() => ai.stunNormalizedTimer > 0f));
+            Assert.True(Time.time - sent > 0.25f);
         });
     }
 

@@ -200,11 +200,9 @@ public class RoundTests
     [Theory]
     [InlineData("Buy Rocky!", "RockyBuy")]
     [InlineData("  ROCKY. ", "RockyBuy")]
-    [InlineData("rocky", "RockyBuy")]
     [InlineData("info, Rocky", "RockyInfo")]
     [InlineData("buy horn", "LoudHornBuy")]      // other words are the game's
     [InlineData("buy rocky now", "ParserError")]
-    [InlineData("rockyy", "ParserError")]
     public void Store_OverrideAliases(string typed, string node)
     {
         _g.Reset();

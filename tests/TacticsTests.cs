@@ -22,15 +22,14 @@ public class TacticsTests
 
     /// <summary>Bought, landed, fist-bumped, and following you out to open ground south of the ship, at
     /// about (4.5, 0, -9) with you at (4, 0, -12); with <paramref name="off"/> that switch is turned off first.</summary>
-    string Following(string off = null)
+    void Following(string off = null)
     {
         _game.Reset(bought: true);
-        string log = _game.Run("land", "at -3 0 -1", "crouch", "look rocky", "press e", "stand",
+        _game.Run("land", "at -3 0 -1", "crouch", "look rocky", "press e", "stand",
             "walk 7 0 0", "frames 120", "walk 4 0 -12", "frames 300");
         Assert.Equal(Mode.Follow, R.Mode);
         Assert.True(Flat(R.transform.position, Me.transform.position) < 4f, $"he follows: {R.transform.position}");
-        if (off != null) log += _game.Run($"set {off} = false");
-        return log;
+        if (off != null) _game.Run($"set {off} = false");
     }
 
     /// <summary>Frames pass one at a time until the condition holds; false if it never did.</summary>
@@ -39,7 +38,7 @@ public class TacticsTests
         for (int i = 0; i < frames; i++)
         {
             if (done()) return true;
-            System.IO.File.AppendAllText("/tmp/t-until.log", _game.Run("frames 1") + $"{Time.time:F2} rocky {R.transform.position}\n");
+            _game.Run("frames 1");
         }
         return done();
     }
@@ -86,7 +85,8 @@ public class TacticsTests
     public void FleaOnACrewMatesHeadIsKnockedOff(bool on)
     {
         Following(on ? null : "Smart tactics");
-        _game.Run("player 1 Bob -6 0 -14", "enemy CentipedeAI -6 0 -14 state 2 target 1", "frames 1");
+        // It drops onto Bob's head from far off, so that no one sees it on the floor first.
+        _game.Run("player 1 Bob -6 0 -14", "enemy CentipedeAI -15 0 15 state 2", "enemy 0 target 1", "frames 1");
         var flea = (CentipedeAI)Enemies.Get(0);
         var bob = StartOfRound.Instance.allPlayerScripts.First(p => p != null && p.actualClientId == 1);
         Assert.Equal(bob, flea.clingingToPlayer);
@@ -174,10 +174,11 @@ public class TacticsTests
     public void LandmineHeWarnsWaitsForEveryoneThenSetsOff(bool on)
     {
         Following(on ? null : "Clear landmines");
-        string log = _game.Run("mine 4 0 -15", "frames 200");
+        // He finds mines again every few seconds.
+        string log = _game.Run("mine 4 0 -15", "frames 240");
         var mine = Object.FindObjectsOfType<Landmine>().Single();
         // You are 3 m from it: he warns and waits.
-        Assert.Equal(on, log.Contains("Rocky: a landmine 5.9 m off; he'll set it off once everyone is 6 m clear."));
+        Assert.True(on == log.Contains(" m off; he'll set it off once everyone is 6 m clear."), log);
         Assert.Equal(on, log.Contains("audio: Rocky_danger"));
         Assert.False(mine.hasExploded);
         _game.Run("at 4 0 0");

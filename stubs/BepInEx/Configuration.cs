@@ -70,7 +70,6 @@ public abstract class ConfigEntryBase
 public sealed class ConfigEntry<T> : ConfigEntryBase
 {
     private T _value;
-    public event EventHandler SettingChanged;
 
     internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, ConfigDescription description)
         : base(file, definition, defaultValue, description) { _value = (T)ClampValue(defaultValue); }
@@ -83,7 +82,6 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
             value = (T)ClampValue(value);
             if (Equals(_value, value)) return;
             _value = value;
-            SettingChanged?.Invoke(this, EventArgs.Empty);
             OnSettingChanged();
         }
     }

@@ -36,7 +36,6 @@ public class EnemyAI : NetworkBehaviour
     public PlayerControllerB inSpecialAnimationWithPlayer;
     public float stunNormalizedTimer;
     public float postStunInvincibilityTimer = -1f;
-    public PlayerControllerB stunnedByPlayer;
     public NavMeshAgent agent;
     /// <summary>Where the owner last put it; clients would lerp to it.</summary>
     public Vector3 serverPosition;
@@ -66,7 +65,6 @@ public class EnemyAI : NetworkBehaviour
         if (!setToStunned) { stunNormalizedTimer = 0f; return; }
         if (postStunInvincibilityTimer >= 0f) return;
         stunNormalizedTimer = setToStunTime;
-        stunnedByPlayer = setStunnedByPlayer;
     }
 
     /// <summary>

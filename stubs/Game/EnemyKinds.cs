@@ -83,61 +83,36 @@ public class NutcrackerEnemyAI : EnemyAI
 }
 
 /// <summary>Snare flea: given a target it clings to their head; a stun makes it let go and drop.</summary>
-public class CentipedeAI : EnemyAI
-{
-    public PlayerControllerB clingingToPlayer;
-
-    public override void Update()
-    {
-        base.Update();
-        clingingToPlayer = Clinging.Ride(this);
-    }
-
-    public override void SetEnemyStunned(bool setToStunned, float setToStunTime = 1f, PlayerControllerB setStunnedByPlayer = null)
-    {
-        base.SetEnemyStunned(setToStunned, setToStunTime, setStunnedByPlayer);
-        if (stunNormalizedTimer > 0f && clingingToPlayer != null) clingingToPlayer = Clinging.LetGo(this);
-    }
-}
+public class CentipedeAI : ClingingEnemy { }
 
 /// <summary>Tulip snake: clings as the snare flea does.</summary>
-public class FlowerSnakeEnemy : EnemyAI
+public class FlowerSnakeEnemy : ClingingEnemy { }
+
+/// <summary>What the snare flea and the tulip snake share (a stand-in base, not the game's): they ride
+/// their target's head, and a stun makes them let go and drop to the floor (state 1).</summary>
+public abstract class ClingingEnemy : EnemyAI
 {
     public PlayerControllerB clingingToPlayer;
 
     public override void Update()
     {
         base.Update();
-        clingingToPlayer = Clinging.Ride(this);
+        var p = targetPlayer;
+        if (isEnemyDead || stunNormalizedTimer > 0f || p == null || p.isPlayerDead) { clingingToPlayer = null; return; }
+        currentBehaviourStateIndex = 2;
+        transform.position = p.transform.position + Vector3.up * 1.7f;
+        clingingToPlayer = p;
     }
 
     public override void SetEnemyStunned(bool setToStunned, float setToStunTime = 1f, PlayerControllerB setStunnedByPlayer = null)
     {
         base.SetEnemyStunned(setToStunned, setToStunTime, setStunnedByPlayer);
-        if (stunNormalizedTimer > 0f && clingingToPlayer != null) clingingToPlayer = Clinging.LetGo(this);
-    }
-}
-
-internal static class Clinging
-{
-    /// <summary>The player it clings to this frame (null if none), with it put on their head.</summary>
-    public static PlayerControllerB Ride(EnemyAI ai)
-    {
-        var p = ai.targetPlayer;
-        if (ai.isEnemyDead || ai.stunNormalizedTimer > 0f || p == null || p.isPlayerDead) return null;
-        ai.currentBehaviourStateIndex = 2;
-        ai.transform.position = p.transform.position + Vector3.up * 1.7f;
-        return p;
-    }
-
-    /// <summary>Back to the floor under it, on the ground (state 1), with nobody to cling to.</summary>
-    public static PlayerControllerB LetGo(EnemyAI ai)
-    {
-        ai.SwitchToBehaviourState(1);
-        ai.targetPlayer = null;
-        if (NavMesh.SamplePosition(ai.transform.position, out var hit, 3f, -1)) ai.transform.position = hit.position;
-        if (ai.agent != null && ai.agent.enabled) ai.agent.Warp(ai.transform.position);
-        return null;
+        if (stunNormalizedTimer <= 0f || clingingToPlayer == null) return;
+        clingingToPlayer = null;
+        SwitchToBehaviourState(1);
+        targetPlayer = null;
+        if (NavMesh.SamplePosition(transform.position, out var hit, 3f, -1)) transform.position = hit.position;
+        if (agent != null && agent.enabled) agent.Warp(transform.position);
     }
 }
 

@@ -100,6 +100,12 @@ public static class Enemies
     /// <summary>Enemy number n (in spawn order); null if there is none or it is gone.</summary>
     public static EnemyAI Get(int n) => n >= 0 && n < Placed.Count && Placed[n] != null ? Placed[n] : null;
 
+    /// <summary>The example's `status`: a line for each placed enemy still there.</summary>
+    public static IEnumerable<string> Status() => Placed.Select((ai, n) => ai == null ? null : FormattableString.Invariant(
+        $"enemy {n}: {ai.GetType().Name} state {ai.currentBehaviourStateIndex} at ({ai.transform.position.x:F1}, {ai.transform.position.y:F1}, {ai.transform.position.z:F1})")
+        + (ai.isEnemyDead ? ", dead" : ai.stunNormalizedTimer > 0f ? FormattableString.Invariant($", stunned {ai.stunNormalizedTimer:F1} s") : ""))
+        .Where(l => l != null);
+
     /// <summary>`enemy N at X Y Z`: it stands there at once.</summary>
     public static void MoveTo(EnemyAI ai, Vector3 at)
     {

@@ -38,16 +38,9 @@ public class InteractEvent
 {
     event Action<PlayerControllerB> _calls;
     public void AddListener(Action<PlayerControllerB> call) => _calls += call;
-    public void RemoveListener(Action<PlayerControllerB> call) => _calls -= call;
     public void Invoke(PlayerControllerB player) => _calls?.Invoke(player);
 }
 
 /// <summary>A UnityEvent of the time a hold-interaction has been held.</summary>
 [Serializable]
-public class InteractEventFloat
-{
-    event Action<float> _calls;
-    public void AddListener(Action<float> call) => _calls += call;
-    public void RemoveListener(Action<float> call) => _calls -= call;
-    public void Invoke(float held) => _calls?.Invoke(held);
-}
+public class InteractEventFloat { }

@@ -19,7 +19,6 @@ public class GrabbableObject : NetworkBehaviour
 {
     public Item itemProperties;
     public bool grabbable = true, isHeld, isPocketed, heldByPlayerOnServer, isHeldByEnemy;
-    public PlayerControllerB playerHeldBy;
     public Transform parentObject, radarIcon;
     public bool hasHitGround = true, reachedFloorTarget = true;
     public float fallTime = 1f;
@@ -82,7 +81,6 @@ public class GrabbableObject : NetworkBehaviour
         if (under != null) transform.SetParent(under, true);
         parentObject = null;
         isHeld = heldByPlayerOnServer = false;
-        playerHeldBy = null;
         EnablePhysics(true);
         fallTime = 0f;
         hasHitGround = reachedFloorTarget = false;
@@ -116,17 +114,11 @@ public class GrabbableObject : NetworkBehaviour
 }
 
 /// <summary>The grabbable part of a dead player's body.</summary>
-public class RagdollGrabbableObject : GrabbableObject
-{
-    public DeadBodyInfo ragdoll;
-}
+public class RagdollGrabbableObject : GrabbableObject { }
 
 /// <summary>A dead player's body, where they died; its RagdollGrabbableObject lets it be carried.</summary>
 public class DeadBodyInfo : MonoBehaviour
 {
-    public PlayerControllerB playerScript;
-    public GrabbableObject grabBodyObject;
-
     internal static DeadBodyInfo Spawn(PlayerControllerB who, Vector3 at)
     {
         var go = new GameObject("Body (" + who.playerUsername + ")") { layer = 6 };
@@ -141,9 +133,6 @@ public class DeadBodyInfo : MonoBehaviour
         item.twoHanded = true;
         item.verticalOffset = 0.2f;
         grab.itemProperties = item;
-        grab.ragdoll = body;
-        body.playerScript = who;
-        body.grabBodyObject = grab;
         grab.isInFactory = at.y < -80f;
         grab.FallTo(grab.GetItemFloorPosition(at + Vector3.up * 0.5f), null);
         return body;

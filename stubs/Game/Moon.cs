@@ -169,7 +169,7 @@ public static class Moon
         return box;
     }
 
-    static Transform Point(string name, Transform parent, Vector3 at)
+    internal static Transform Point(string name, Transform parent, Vector3 at)
     {
         var t = new GameObject(name).transform;
         t.SetParent(parent, false);

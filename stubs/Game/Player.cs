@@ -13,7 +13,7 @@ namespace GameNetcodeStuff;
 /// with it or grabs it. The host's commands move them (WalkTo, Teleport, LookAt, Crouch, Die).</summary>
 public class PlayerControllerB : NetworkBehaviour
 {
-    public ulong actualClientId, playerClientId;
+    public ulong actualClientId;
     public string playerUsername = "Player";
     public bool isPlayerControlled, isPlayerDead, isCrouching, isInsideFactory;
     public bool isPlayerAlone;
@@ -21,7 +21,7 @@ public class PlayerControllerB : NetworkBehaviour
     public GrabbableObject currentlyHeldObjectServer;
     // A field by this name: src reads it through AccessTools.
     public GrabbableObject currentlyGrabbingObject;
-    public bool isGrabbingObjectAnimation, isHoldingObject, twoHanded;
+    public bool isGrabbingObjectAnimation;
     public bool inTerminalMenu, isTypingChat, inSpecialMenu, inSpecialInteractAnimation;
     public InteractTrigger hoveringOverTrigger;
     public TextMeshProUGUI cursorTip;
@@ -65,25 +65,17 @@ public class PlayerControllerB : NetworkBehaviour
         var go = new GameObject("Player (" + name + ")") { layer = 3 };
         go.transform.position = at;
         PlayerControllerB p = go.AddComponent<PlayerControllerB>();
-        p.actualClientId = p.playerClientId = id;
+        p.actualClientId = id;
         p.playerUsername = name;
         p.isPlayerControlled = true;
         p.movementAudio = go.AddComponent<AudioSource>();
-        p.upperSpine = Child(go.transform, "Spine", new Vector3(0f, 1.45f, 0f));
-        Transform eyes = Child(go.transform, "Eyes", new Vector3(0f, EyeHeight, 0f));
+        p.upperSpine = Moon.Point("Spine", go.transform, new Vector3(0f, 1.45f, 0f));
+        Transform eyes = Moon.Point("Eyes", go.transform, new Vector3(0f, EyeHeight, 0f));
         p.gameplayCamera = eyes.gameObject.AddComponent<Camera>();
         // Held items ride in front of the eyes, so they go where the player looks.
-        p.localItemHolder = Child(eyes, "ItemHolder", new Vector3(0.3f, -0.45f, 0.5f));
+        p.localItemHolder = Moon.Point("ItemHolder", eyes, new Vector3(0.3f, -0.45f, 0.5f));
         p.isInsideFactory = at.y < -80f;
         return p;
-    }
-
-    static Transform Child(Transform parent, string name, Vector3 local)
-    {
-        var t = new GameObject(name).transform;
-        t.SetParent(parent, false);
-        t.localPosition = local;
-        return t;
     }
 
     // -- the host's hands ----------------------------------------------------------------
@@ -162,7 +154,7 @@ public class PlayerControllerB : NetworkBehaviour
         GrabbableObject g = currentlyHeldObjectServer;
         if (g == null) return;
         currentlyHeldObjectServer = currentlyGrabbingObject = null;
-        isHoldingObject = twoHanded = isGrabbingObjectAnimation = false;
+        isGrabbingObjectAnimation = false;
         Vector3 floor = placeObject ? placePosition : g.GetItemFloorPosition(localItemHolder.position);
         g.FallTo(floor, parentObjectTo != null ? parentObjectTo.transform : null);
     }
@@ -187,13 +179,10 @@ public class PlayerControllerB : NetworkBehaviour
         g.isHeld = true;
         g.isHeldByEnemy = false;
         g.heldByPlayerOnServer = net != null && net.IsServer;
-        g.playerHeldBy = this;
         g.isPocketed = false;
         g.parentObject = localItemHolder;
         g.EnablePhysics(false);
         currentlyHeldObjectServer = g;
-        isHoldingObject = true;
-        twoHanded = g.itemProperties != null && g.itemProperties.twoHanded;
     }
 
     void Update()

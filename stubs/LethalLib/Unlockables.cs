@@ -12,7 +12,6 @@ public static class Unlockables
     {
         public UnlockableItem Item;
         public StoreType Type;
-        public TerminalNode BuyNode1, BuyNode2, InfoNode;
         public int Price;
     }
 
@@ -22,7 +21,7 @@ public static class Unlockables
     public static void RegisterUnlockable(UnlockableItem unlockable, StoreType storeType = StoreType.None,
         TerminalNode itemBuyNode1 = null, TerminalNode itemBuyNode2 = null, TerminalNode itemInfoNode = null, int price = -1)
     {
-        All.Add(new Registered { Item = unlockable, Type = storeType, BuyNode1 = itemBuyNode1, BuyNode2 = itemBuyNode2, InfoNode = itemInfoNode, Price = price });
+        All.Add(new Registered { Item = unlockable, Type = storeType, Price = price });
         if (_hooked) return;
         _hooked = true;
         // A round's list is built when the round wakes, so that is when registered unlockables join it.

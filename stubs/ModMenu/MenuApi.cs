@@ -1,4 +1,4 @@
-// Stand-in for the mod menu's API (a mod menu plug-in, not available here): it keeps each control as given, and the host clicks them.
+// Stand-in for the mod menu's API (a mod menu plug-in, not available here): it keeps each control, and the host clicks them.
 using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
@@ -11,8 +11,8 @@ public static class MenuApi
     /// <summary>One control on a tab: what a click does with the value given, and when it is refused.</summary>
     public sealed class Control
     {
-        public string Tab, Label, Hint;
-        public bool HostOnly, Cheat;
+        public string Label;
+        public bool HostOnly;
         public Func<string> Unavailable;
         public Func<string, string> Click;
     }
@@ -21,16 +21,16 @@ public static class MenuApi
 
     public static void Button(string tab, string label, Func<string> action, bool hostOnly, bool cheat,
         Func<string> unavailable, string hint) =>
-        Add(tab, label, hostOnly, cheat, unavailable, hint, _ => action());
+        Add(label, hostOnly, unavailable, _ => action());
 
     public static void Toggle(string tab, string label, Func<bool> get, Func<bool, string> set, bool hostOnly, bool cheat,
         Func<string> unavailable, string hint) =>
         // A click without a value flips the switch.
-        Add(tab, label, hostOnly, cheat, unavailable, hint, v => set(v == null ? !get() : v == "on" || v == "true"));
+        Add(label, hostOnly, unavailable, v => set(v == null ? !get() : v == "on" || v == "true"));
 
     public static void Choice(string tab, string label, string[] options, Func<int, string> pick, bool hostOnly, bool cheat,
         Func<string> unavailable, string hint) =>
-        Add(tab, label, hostOnly, cheat, unavailable, hint, v =>
+        Add(label, hostOnly, unavailable, v =>
         {
             int i = Array.FindIndex(options, o => string.Equals(o, v, StringComparison.OrdinalIgnoreCase));
             return i < 0 ? "choose one of " + string.Join(", ", options) : pick(i);
@@ -40,14 +40,14 @@ public static class MenuApi
     public static void Tuning(Action build) => build();
 
     public static void Setting(string tab, ConfigEntryBase entry, string label, bool hostOnly, string note, string hint) =>
-        Add(tab, label, hostOnly, false, null, hint ?? note, v =>
+        Add(label, hostOnly, null, v =>
         {
             if (v != null) entry.SetSerializedValue(v);
             return label + " = " + entry.BoxedValue;
         });
 
-    private static void Add(string tab, string label, bool hostOnly, bool cheat, Func<string> unavailable, string hint, Func<string, string> click) =>
-        Controls.Add(new Control { Tab = tab, Label = label, HostOnly = hostOnly, Cheat = cheat, Unavailable = unavailable, Hint = hint, Click = click });
+    private static void Add(string label, bool hostOnly, Func<string> unavailable, Func<string, string> click) =>
+        Controls.Add(new Control { Label = label, HostOnly = hostOnly, Unavailable = unavailable, Click = click });
 
     /// <summary>A click on the control of that label: the reason it is refused, or what it did.</summary>
     public static string Click(string label, string value = null)

@@ -36,7 +36,6 @@ public sealed class AssetBundle : Object
     private static float F(string s) => float.Parse(s, CultureInfo.InvariantCulture);
 
     public T LoadAsset<T>(string name) where T : Object => (T)LoadAsset(name, typeof(T));
-    public Object LoadAsset(string name) => LoadAsset(name, typeof(GameObject));
     public Object LoadAsset(string name, System.Type type)
     {
         GameObject go = _roots.FirstOrDefault(g => g.name == name);

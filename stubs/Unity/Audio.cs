@@ -6,14 +6,13 @@ namespace UnityEngine
 {
     public enum AudioRolloffMode { Logarithmic, Linear, Custom }
 
-    // Keeps its samples (interleaved, as Unity's GetData/SetData see them).
+    // Keeps its samples (interleaved, as Unity's SetData writes them).
     public sealed class AudioClip : Object
     {
         private float[] _data = Array.Empty<float>();
         public int samples { get; private set; }
         public int channels { get; private set; }
         public int frequency { get; private set; }
-        public float length => frequency > 0 ? (float)samples / frequency : 0f;
 
         public static AudioClip Create(string name, int lengthSamples, int channels, int frequency, bool stream) =>
             new AudioClip { name = name, samples = lengthSamples, channels = channels, frequency = frequency,
@@ -25,25 +24,16 @@ namespace UnityEngine
             Array.Copy(data, 0, _data, at, n);
             return true;
         }
-        public bool GetData(float[] data, int offsetSamples)
-        {
-            int at = offsetSamples * channels, n = Math.Min(data.Length, _data.Length - at);
-            if (n < 0) return false;
-            Array.Copy(_data, at, data, 0, n);
-            return true;
-        }
     }
 
     // The speaker's stand-in: a one-shot prints one line; the settings are kept.
     public sealed class AudioSource : Behaviour
     {
-        public AudioClip clip;
-        public float volume = 1f, pitch = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f, dopplerLevel = 1f;
-        public bool playOnAwake = true, loop, mute;
+        public float pitch = 1f, spatialBlend, minDistance = 1f, maxDistance = 500f, dopplerLevel = 1f;
+        public bool playOnAwake = true;
         public AudioRolloffMode rolloffMode;
         public Audio.AudioMixerGroup outputAudioMixerGroup;
 
-        public void PlayOneShot(AudioClip clip) => PlayOneShot(clip, 1f);
         public void PlayOneShot(AudioClip clip, float volumeScale)
         {
             if (clip == null) { Console.WriteLine("PlayOneShot was called with a null AudioClip."); return; }

@@ -11,7 +11,6 @@ public static class Time
     public static float time { get; internal set; }
     public static float deltaTime { get; internal set; }
     public static float unscaledTime { get; internal set; }
-    public static float unscaledDeltaTime { get; internal set; }
     public static float timeScale { get; set; } = 1f;
     public static int frameCount { get; internal set; }
 }
@@ -20,7 +19,6 @@ public static class Time
 public static class Random
 {
     private static System.Random _rng = new System.Random(1);
-    public static void InitState(int seed) => _rng = new System.Random(seed);
     public static float value => (float)_rng.NextDouble();
     public static float Range(float min, float max) => min + (max - min) * value;
     public static int Range(int min, int max) => min >= max ? min : _rng.Next(min, max);
@@ -42,7 +40,6 @@ public static class StandIn
     /// object; coroutines stepped once; LateUpdate; then the frame's Destroys are carried out.</summary>
     public static void Frame(float dt = 1f / 60f)
     {
-        Time.unscaledDeltaTime = dt;
         Time.unscaledTime += dt;
         Time.deltaTime = dt * Time.timeScale;
         Time.time += Time.deltaTime;
@@ -70,25 +67,17 @@ public static class StandIn
 
 public class YieldInstruction { }
 
-public sealed class WaitForSeconds : YieldInstruction
-{
-    internal readonly float _seconds;
-    public WaitForSeconds(float seconds) { _seconds = seconds; }
-}
-
 // Runs at once up to its first yield, then is stepped once a frame after the Updates.
 public sealed class Coroutine : YieldInstruction
 {
     internal static readonly List<Coroutine> Live = new();
     private readonly Stack<IEnumerator> _stack = new();
     private readonly MonoBehaviour _owner;
-    internal readonly IEnumerator _root;
     internal bool _done;
     private object _wait;
-    private float _until;
     private int _frame;
 
-    private Coroutine(MonoBehaviour owner, IEnumerator root) { _owner = owner; _root = root; _stack.Push(root); }
+    private Coroutine(MonoBehaviour owner, IEnumerator root) { _owner = owner; _stack.Push(root); }
 
     internal static Coroutine Start(MonoBehaviour owner, IEnumerator routine)
     {
@@ -117,7 +106,6 @@ public sealed class Coroutine : YieldInstruction
     private bool Ready() => _wait switch
     {
         null => true,
-        WaitForSeconds => Time.time >= _until,
         Coroutine c => c._done,
         _ => true,
     };
@@ -140,7 +128,6 @@ public sealed class Coroutine : YieldInstruction
             object y = top.Current;
             if (y is IEnumerator inner) { _stack.Push(inner); continue; } // nested routine
             _wait = y;
-            if (y is WaitForSeconds w) _until = Time.time + w._seconds;
             return;
         }
     }

@@ -11,10 +11,8 @@ public static class Mathf
     public static float Sin(float f) => MathF.Sin(f);
     public static float Cos(float f) => MathF.Cos(f);
     public static float Acos(float f) => MathF.Acos(f);
-    public static float Atan2(float y, float x) => MathF.Atan2(y, x);
     public static float Sqrt(float f) => MathF.Sqrt(f);
     public static float Abs(float f) => MathF.Abs(f);
-    public static int Abs(int i) => Math.Abs(i);
     public static float Min(float a, float b) => a < b ? a : b;
     public static float Max(float a, float b) => a > b ? a : b;
     public static int Min(int a, int b) => a < b ? a : b;
@@ -22,8 +20,6 @@ public static class Mathf
     public static float Exp(float p) => MathF.Exp(p);
     public static float Sign(float f) => f >= 0f ? 1f : -1f; // Unity's Sign(0) is 1
     public static float Floor(float f) => MathF.Floor(f);
-    public static float Ceil(float f) => MathF.Ceiling(f);
-    public static int FloorToInt(float f) => (int)MathF.Floor(f);
     public static int CeilToInt(float f) => (int)MathF.Ceiling(f);
     public static int RoundToInt(float f) => (int)MathF.Round(f, MidpointRounding.ToEven);
     public static float Clamp(float v, float min, float max) => v < min ? min : v > max ? max : v;
@@ -59,20 +55,16 @@ public struct Vector2 : IEquatable<Vector2>
     public Vector2(float x, float y) { this.x = x; this.y = y; }
     public float sqrMagnitude => x * x + y * y;
     public float magnitude => MathF.Sqrt(sqrMagnitude);
-    public static Vector2 operator -(Vector2 a, Vector2 b) => new(a.x - b.x, a.y - b.y);
-    public static bool operator ==(Vector2 a, Vector2 b) => (a - b).sqrMagnitude < 9.99999944E-11f;
-    public static bool operator !=(Vector2 a, Vector2 b) => !(a == b);
     public bool Equals(Vector2 o) => x == o.x && y == o.y;
     public override bool Equals(object o) => o is Vector2 v && Equals(v);
     public override int GetHashCode() => HashCode.Combine(x, y);
-    public override string ToString() => $"({x:F2}, {y:F2})";
+    public override string ToString() => FormattableString.Invariant($"({x:F2}, {y:F2})");
 }
 
 public struct Vector3 : IEquatable<Vector3>
 {
     public float x, y, z;
     public Vector3(float x, float y, float z) { this.x = x; this.y = y; this.z = z; }
-    public Vector3(float x, float y) { this.x = x; this.y = y; z = 0f; }
     public static Vector3 zero => new(0f, 0f, 0f);
     public static Vector3 one => new(1f, 1f, 1f);
     public static Vector3 up => new(0f, 1f, 0f);
@@ -134,8 +126,6 @@ public struct Vector3 : IEquatable<Vector3>
     public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime)
         => SmoothDamp(current, target, ref currentVelocity, smoothTime, Mathf.Infinity, Time.deltaTime);
     public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime,
-        float maxSpeed) => SmoothDamp(current, target, ref currentVelocity, smoothTime, maxSpeed, Time.deltaTime);
-    public static Vector3 SmoothDamp(Vector3 current, Vector3 target, ref Vector3 currentVelocity, float smoothTime,
         float maxSpeed, float deltaTime)
     {
         // Unity's formula: a critically damped spring, the change clamped to maxSpeed * smoothTime,
@@ -169,21 +159,20 @@ public struct Vector3 : IEquatable<Vector3>
     public bool Equals(Vector3 o) => x == o.x && y == o.y && z == o.z;
     public override bool Equals(object o) => o is Vector3 v && Equals(v);
     public override int GetHashCode() => HashCode.Combine(x, y, z);
-    public override string ToString() => $"({x:F2}, {y:F2}, {z:F2})";
+    public override string ToString() => FormattableString.Invariant($"({x:F2}, {y:F2}, {z:F2})");
 }
 
 public struct Vector3Int : IEquatable<Vector3Int>
 {
     public int x, y, z;
     public Vector3Int(int x, int y, int z) { this.x = x; this.y = y; this.z = z; }
-    public static Vector3Int zero => new(0, 0, 0);
     public static Vector3Int RoundToInt(Vector3 v) => new(Mathf.RoundToInt(v.x), Mathf.RoundToInt(v.y), Mathf.RoundToInt(v.z));
     public static bool operator ==(Vector3Int a, Vector3Int b) => a.x == b.x && a.y == b.y && a.z == b.z;
     public static bool operator !=(Vector3Int a, Vector3Int b) => !(a == b);
     public bool Equals(Vector3Int o) => this == o;
     public override bool Equals(object o) => o is Vector3Int v && Equals(v);
     public override int GetHashCode() => HashCode.Combine(x, y, z);
-    public override string ToString() => $"({x}, {y}, {z})";
+    public override string ToString() => FormattableString.Invariant($"({x}, {y}, {z})");
 }
 
 public struct Quaternion : IEquatable<Quaternion>
@@ -289,32 +278,10 @@ public struct Quaternion : IEquatable<Quaternion>
         }
         return Normalize(q);
     }
-    public static float Angle(Quaternion a, Quaternion b)
-    {
-        float d = MathF.Min(MathF.Abs(Dot(a, b)), 1f);
-        return d > 0.999999f ? 0f : MathF.Acos(d) * 2f * Mathf.Rad2Deg;
-    }
-    public static Quaternion SlerpUnclamped(Quaternion a, Quaternion b, float t)
-    {
-        float d = Dot(a, b);
-        if (d < 0f) { b = new(-b.x, -b.y, -b.z, -b.w); d = -d; } // the short way round
-        float wa, wb;
-        if (d > 0.9995f) { wa = 1f - t; wb = t; }
-        else
-        {
-            float th = MathF.Acos(d), s = MathF.Sin(th);
-            wa = MathF.Sin((1f - t) * th) / s;
-            wb = MathF.Sin(t * th) / s;
-        }
-        return Normalize(new(a.x * wa + b.x * wb, a.y * wa + b.y * wb, a.z * wa + b.z * wb, a.w * wa + b.w * wb));
-    }
-    public static Quaternion Slerp(Quaternion a, Quaternion b, float t) => SlerpUnclamped(a, b, Mathf.Clamp01(t));
-    public static bool operator ==(Quaternion a, Quaternion b) => Dot(a, b) > 0.999999f;
-    public static bool operator !=(Quaternion a, Quaternion b) => !(a == b);
     public bool Equals(Quaternion o) => x == o.x && y == o.y && z == o.z && w == o.w;
     public override bool Equals(object o) => o is Quaternion q && Equals(q);
     public override int GetHashCode() => HashCode.Combine(x, y, z, w);
-    public override string ToString() => $"({x:F5}, {y:F5}, {z:F5}, {w:F5})";
+    public override string ToString() => FormattableString.Invariant($"({x:F5}, {y:F5}, {z:F5}, {w:F5})");
 }
 
 public struct Bounds : IEquatable<Bounds>
@@ -338,8 +305,6 @@ public struct Bounds : IEquatable<Bounds>
     public Vector3 ClosestPoint(Vector3 p) => Vector3.Min(Vector3.Max(p, min), max);
     public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
     public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
-    public static bool operator ==(Bounds a, Bounds b) => a.center == b.center && a.extents == b.extents;
-    public static bool operator !=(Bounds a, Bounds b) => !(a == b);
     public bool Equals(Bounds o) => center.Equals(o.center) && extents.Equals(o.extents);
     public override bool Equals(object o) => o is Bounds b && Equals(b);
     public override int GetHashCode() => HashCode.Combine(center, extents);
@@ -352,6 +317,5 @@ public struct Ray
     public Vector3 origin;
     public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; _direction = direction.normalized; }
     public Vector3 direction { get => _direction; set => _direction = value.normalized; }
-    public Vector3 GetPoint(float distance) => origin + _direction * distance;
     public override string ToString() => $"Origin: {origin}, Dir: {_direction}";
 }

@@ -30,10 +30,9 @@ public class Object
 
     public string name
     {
-        get => this is Component c && c._go != null ? c._go._name : _name;
-        set { if (this is Component c && c._go != null) c._go._name = value; else _name = value; }
+        get => this is Component c && c._go is not null ? c._go._name : _name;
+        set { if (this is Component c && c._go is not null) c._go._name = value; else _name = value; }
     }
-    public int GetInstanceID() => _id;
 
     internal static bool Alive(Object o) => o is not null && !o._dead;
     // Unity's null: a destroyed object equals null and is false.
@@ -60,14 +59,11 @@ public class Object
         if (go != null) go.transform.root.gameObject._keep = true;
     }
 
-    public static T Instantiate<T>(T original) where T : Object => (T)Life.Clone(original, null, false, null);
     public static T Instantiate<T>(T original, Transform parent) where T : Object => Instantiate(original, parent, false);
     public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
         (T)Life.Clone(original, parent, worldPositionStays, null);
     public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
         (T)Life.Clone(original, null, false, (position, rotation));
-    public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-        (T)Life.Clone(original, parent, false, (position, rotation));
 
     // Loaded scene objects: those on active GameObjects, plus loose objects such as ScriptableObjects.
     public static Object[] FindObjectsOfType(Type type) => FindObjectsOfType(type, false);
@@ -94,7 +90,6 @@ public sealed class GameObject : Object
     public int layer;
     public string tag = "Untagged";
 
-    public GameObject() : this("New Game Object") { }
     public GameObject(string name, params Type[] components)
     {
         _name = name;
@@ -105,8 +100,6 @@ public sealed class GameObject : Object
     }
 
     public Transform transform => _transform;
-    public GameObject gameObject => this;
-    public bool activeSelf => _activeSelf;
     public bool activeInHierarchy => _activeSelf && (_transform._parent == null || _transform._parent._go.activeInHierarchy);
     public void SetActive(bool value)
     {
@@ -114,7 +107,6 @@ public sealed class GameObject : Object
         _activeSelf = value;
         Life.Refresh(this);
     }
-    public bool CompareTag(string t) => tag == t;
 
     public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
     public Component AddComponent(Type type)
@@ -154,8 +146,6 @@ public sealed class GameObject : Object
         }
         return default;
     }
-    public static GameObject Find(string name) =>
-        All.OfType<GameObject>().FirstOrDefault(g => !g._dead && g._name == name && g.activeInHierarchy && !g._asset);
 }
 
 public class Component : Object
@@ -164,11 +154,7 @@ public class Component : Object
     internal bool _awoken, _enableSent;
     public GameObject gameObject => _go;
     public Transform transform => _go?.transform;
-    public string tag { get => _go.tag; set => _go.tag = value; }
-    public bool CompareTag(string t) => _go.tag == t;
     public T GetComponent<T>() => _go.GetComponent<T>();
-    public Component GetComponent(Type t) => _go.GetComponent(t);
-    public T[] GetComponents<T>() => _go.GetComponents<T>();
     public T GetComponentInChildren<T>(bool includeInactive = false) => _go.GetComponentInChildren<T>(includeInactive);
     public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _go.GetComponentsInChildren<T>(includeInactive);
     public T GetComponentInParent<T>(bool includeInactive = false) => _go.GetComponentInParent<T>(includeInactive);
@@ -188,7 +174,6 @@ public class Behaviour : Component
             if (value) Life.Enable(this); else Life.Disable(this);
         }
     }
-    public bool isActiveAndEnabled => _enabled && _go != null && _go.activeInHierarchy;
 }
 
 public class MonoBehaviour : Behaviour
@@ -196,8 +181,6 @@ public class MonoBehaviour : Behaviour
     internal List<Coroutine> _routines = new();
     internal void ResetRoutines() => _routines = new();
     public Coroutine StartCoroutine(IEnumerator routine) => Coroutine.Start(this, routine);
-    public void StopCoroutine(Coroutine routine) { if (routine != null) routine._done = true; }
-    public void StopCoroutine(IEnumerator routine) { foreach (var c in _routines) if (c._root == routine) c._done = true; }
     public void StopAllCoroutines() { foreach (var c in _routines) c._done = true; _routines.Clear(); }
 }
 
@@ -216,7 +199,6 @@ public class ScriptableObject : Object
 public static class Resources
 {
     // Everything loaded, inactive objects and asset templates included.
-    public static Object[] FindObjectsOfTypeAll(Type type) => Object.FindObjectsOfType(type, true);
     public static T[] FindObjectsOfTypeAll<T>() where T : Object => Object.FindObjectsOfType<T>(true);
 }
 
@@ -352,7 +334,7 @@ internal static class Life
         foreach (Transform t in root.GetComponentsInChildren<Transform>(true)) t._go._wasActive = false;
         if (parent != null) root.transform.SetParentRaw(parent);
         if (pose is { } p) root.transform.SetPositionAndRotation(p.Item1, p.Item2);
-        else if (parent != null && worldStays) root.transform.SetPositionAndRotation(src.transform.position, src.transform.rotation);
+        else if (parent == null || worldStays) root.transform.SetPositionAndRotation(src.transform.position, src.transform.rotation);
         Refresh(root);
         return map[original];
     }

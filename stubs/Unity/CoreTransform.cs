@@ -1,11 +1,10 @@
 // Stand-in for UnityEngine's Transform, Renderer, Camera, Sprite, LayerMask (Unity engine, not available here).
-using System.Collections;
 using System.Collections.Generic;
 
 namespace UnityEngine;
 
 // Local position, rotation and scale against the parent; world values are worked out through the parents.
-public class Transform : Component, IEnumerable
+public class Transform : Component
 {
     internal Vector3 _lp, _ls = Vector3.one;
     internal Quaternion _lr = Quaternion.identity;
@@ -17,7 +16,6 @@ public class Transform : Component, IEnumerable
     public Vector3 localPosition { get => _lp; set => _lp = value; }
     public Quaternion localRotation { get => _lr; set => _lr = Quaternion.Normalize(value); }
     public Vector3 localScale { get => _ls; set => _ls = value; }
-    public Vector3 localEulerAngles { get => _lr.eulerAngles; set => _lr = Quaternion.Euler(value); }
     public Vector3 position
     {
         get => _parent == null ? _lp : _parent.TransformPoint(_lp);
@@ -37,25 +35,11 @@ public class Transform : Component, IEnumerable
 
     public Transform parent { get => _parent; set => SetParent(value, true); }
     public Transform root { get { Transform t = this; while (t._parent != null) t = t._parent; return t; } }
-    public int childCount => _children.Count;
-    public Transform GetChild(int i) => _children[i];
-    public IEnumerator GetEnumerator() => _children.ToArray().GetEnumerator();
-    public Transform Find(string path)
-    {
-        Transform t = this;
-        foreach (string part in path.Split('/'))
-        {
-            t = t._children.Find(c => c.name == part);
-            if (t == null) return null;
-        }
-        return t;
-    }
     public bool IsChildOf(Transform p)
     {
         for (Transform t = this; t != null; t = t._parent) if (t == p) return true;
         return false;
     }
-    public void SetParent(Transform p) => SetParent(p, true);
     public void SetParent(Transform p, bool worldPositionStays)
     {
         if (p != null && p.IsChildOf(this)) { System.Console.WriteLine("A transform can't be parented under itself."); return; }
@@ -87,15 +71,12 @@ public class Transform : Component, IEnumerable
         Vector3 v = _lp + _lr * Vector3.Scale(_ls, p);
         return _parent == null ? v : _parent.TransformPoint(v);
     }
-    public Vector3 TransformPoint(float x, float y, float z) => TransformPoint(new Vector3(x, y, z));
     public Vector3 InverseTransformPoint(Vector3 p)
     {
         Vector3 v = _parent == null ? p : _parent.InverseTransformPoint(p);
         v = Quaternion.Inverse(_lr) * (v - _lp);
         return new Vector3(Div(v.x, _ls.x), Div(v.y, _ls.y), Div(v.z, _ls.z));
     }
-    public Vector3 InverseTransformPoint(float x, float y, float z) => InverseTransformPoint(new Vector3(x, y, z));
-    public Vector3 TransformDirection(Vector3 d) => rotation * d;
     public Vector3 InverseTransformDirection(Vector3 d) => Quaternion.Inverse(rotation) * d;
 
 }
@@ -104,7 +85,6 @@ public class Transform : Component, IEnumerable
 // sets them) carried into world space as an axis-aligned box.
 public class Renderer : Component
 {
-    public bool enabled = true;
     public Bounds localBounds;
     public Bounds bounds
     {
@@ -135,14 +115,5 @@ public struct LayerMask
         Names[4] = "Water"; Names[5] = "UI"; Names[6] = "Props"; Names[8] = "Room"; Names[9] = "InteractableObject";
         Names[11] = "Colliders"; Names[19] = "Enemies"; Names[21] = "MapHazards";
     }
-    public int value;
-    public static implicit operator int(LayerMask m) => m.value;
-    public static implicit operator LayerMask(int v) => new LayerMask { value = v };
     public static int NameToLayer(string name) => System.Array.IndexOf(Names, name);
-    public static int GetMask(params string[] names)
-    {
-        int m = 0;
-        foreach (string n in names) { int l = NameToLayer(n); if (l >= 0) m |= 1 << l; }
-        return m;
-    }
 }

@@ -86,17 +86,27 @@ internal sealed class NavGrid
                 for (int x = ia; x <= ib; x++)
                     if (!shut[(k - ka) * w + x - ia]) cand.Add((k * nx + x, y));
         }
-        cand.Sort((a, b) => a.col != b.col ? a.col.CompareTo(b.col) : a.y.CompareTo(b.y));
+        // Into column order (a counting sort), each column's heights rising.
+        int[] at = new int[nx * nz + 1];
+        foreach (var (col, _) in cand) at[col + 1]++;
+        for (int c = 0; c < nx * nz; c++) at[c + 1] += at[c];
+        var heights = new float[cand.Count];
+        int[] fill = (int[])at.Clone();
+        foreach (var (col, y) in cand) heights[fill[col]++] = y;
 
         colStart = new int[nx * nz + 1];
         var cols = new List<int>(cand.Count);
         var ys = new List<float>(cand.Count);
-        foreach (var (col, y) in cand)
+        for (int c = 0; c < nx * nz; c++)
         {
-            // Touching boxes with the same top give one node.
-            if (cols.Count > 0 && cols[^1] == col && y - ys[^1] < 0.05f) continue;
-            cols.Add(col); ys.Add(y);
-            colStart[col + 1]++;
+            if (at[c + 1] - at[c] > 1) Array.Sort(heights, at[c], at[c + 1] - at[c]);
+            for (int k = at[c]; k < at[c + 1]; k++)
+            {
+                // Touching boxes with the same top give one node.
+                if (k > at[c] && heights[k] - ys[^1] < 0.05f) continue;
+                cols.Add(c); ys.Add(heights[k]);
+                colStart[c + 1]++;
+            }
         }
         for (int c = 0; c < nx * nz; c++) colStart[c + 1] += colStart[c];
         ncol = cols.ToArray(); ny = ys.ToArray();
@@ -140,7 +150,7 @@ internal sealed class NavGrid
                     int b = level >= 0 ? level : up >= 0 ? up : !dropped ? down : -1;
                     if (b >= 0 && Clear(pos[a], pos[b])) jumps.Add((a, b));
                     dropped |= down >= 0;
-                    // The far side is reached, or something higher stands in the way.
+                    // A level or climbable far side ends the look; a taller box in between fails Clear.
                     if (level >= 0 || up >= 0) break;
                 }
             }

@@ -15,7 +15,7 @@ public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, Reliabl
 /// </summary>
 public struct FastBufferWriter : IDisposable
 {
-    sealed class Buf { public byte[] Data; public int Pos, Len, Max; }
+    sealed class Buf { public byte[] Data; public int Pos, Max; }
     readonly Buf _b;
 
     /// <param name="maxSize">How far the buffer may grow; -1 (Unity's default) means it can't grow past size.</param>
@@ -23,10 +23,6 @@ public struct FastBufferWriter : IDisposable
     {
         _b = new Buf { Data = new byte[size], Max = Math.Max(size, maxSize) };
     }
-
-    public int Length => B.Len;
-    public int Capacity => B.Data.Length;
-    public int MaxCapacity => B.Max;
 
     Buf B => _b?.Data != null ? _b : throw new ObjectDisposedException(nameof(FastBufferWriter));
 
@@ -42,7 +38,6 @@ public struct FastBufferWriter : IDisposable
         }
         var s = b.Data.AsSpan(b.Pos, n);
         b.Pos = need;
-        b.Len = Math.Max(b.Len, need);
         return s;
     }
 
@@ -58,7 +53,7 @@ public struct FastBufferWriter : IDisposable
             else BitConverter.TryWriteBytes(d.Slice(i * 2), s[i]);
     }
 
-    public byte[] ToArray() => B.Data.AsSpan(0, B.Len).ToArray();
+    public byte[] ToArray() => B.Data.AsSpan(0, B.Pos).ToArray();
 
     public void Dispose() { if (_b != null) _b.Data = null; }
 }
@@ -72,17 +67,9 @@ public struct FastBufferReader : IDisposable
     sealed class Buf { public byte[] Data; public int Pos, Allowed; }
     readonly Buf _b;
 
-    public FastBufferReader(byte[] data, Allocator allocator, int length = -1, int offset = 0)
-    {
-        var d = new byte[length < 0 ? data.Length - offset : length];
-        Array.Copy(data, offset, d, 0, d.Length);
-        _b = new Buf { Data = d };
-    }
+    /// <summary>Reads a copy of the bytes, as Unity's copies them with the allocator.</summary>
+    public FastBufferReader(byte[] data, Allocator allocator) { _b = new Buf { Data = (byte[])data.Clone() }; }
 
-    public FastBufferReader(FastBufferWriter writer, Allocator allocator) : this(writer.ToArray(), allocator) { }
-
-    public int Length => _b.Data.Length;
-    public int Position => _b.Pos;
 
     /// <summary>Whether n more bytes are there; if so, ReadValue may read them.</summary>
     public bool TryBeginRead(int bytes)

@@ -18,7 +18,6 @@ public class NetworkManager : MonoBehaviour
 
     public bool IsServer { get; private set; }
     public bool IsHost { get; private set; }
-    public bool IsClient { get; private set; }
     public bool IsListening { get; private set; }
     public ulong LocalClientId { get; private set; }
     /// <summary>Null until a start, and again after Shutdown, as Unity's.</summary>
@@ -67,7 +66,7 @@ public class NetworkManager : MonoBehaviour
         Singleton = this;
         _transport = t;
         IsServer = IsHost = host;
-        IsClient = IsListening = true;
+        IsListening = true;
         LocalClientId = host ? ServerClientId : t.LocalId;
         _ids.Clear();
         if (host) _ids.Add(ServerClientId);
@@ -80,7 +79,7 @@ public class NetworkManager : MonoBehaviour
     {
         _transport?.Dispose();
         _transport = null;
-        IsServer = IsHost = IsClient = IsListening = false;
+        IsServer = IsHost = IsListening = false;
         _ids.Clear();
         CustomMessagingManager = null;
     }

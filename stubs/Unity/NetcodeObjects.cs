@@ -54,8 +54,6 @@ public abstract class NetworkBehaviour : MonoBehaviour
 {
     NetworkObject _networkObject;
 
-    public NetworkManager NetworkManager => NetworkManager.Singleton;
-
     /// <summary>
     /// The NetworkObject on this object or a parent. The game's prefabs always carry one; the
     /// stand-ins build objects in code, so a behaviour without one is given one here.
@@ -71,10 +69,5 @@ public abstract class NetworkBehaviour : MonoBehaviour
     }
 
     public ulong NetworkObjectId => NetworkObject.NetworkObjectId;
-    public ulong OwnerClientId => NetworkObject.OwnerClientId;
-    public bool IsSpawned => NetworkObject.IsSpawned;
     public bool IsOwner => NetworkObject.IsOwner;
-    public bool IsServer => NetworkManager != null && NetworkManager.IsServer;
-    public bool IsHost => NetworkManager != null && NetworkManager.IsHost;
-    public bool IsClient => NetworkManager != null && NetworkManager.IsClient;
 }

@@ -30,8 +30,6 @@ public sealed class LoopbackTransport : IDisposable
     public static LoopbackTransport Listen(int port)
     {
         var t = new LoopbackTransport { _listener = new TcpListener(IPAddress.Loopback, port) };
-        // A host restarted on the same port is let in while the old connections linger in TIME_WAIT.
-        t._listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
         t._listener.Start();
         new Thread(t.Accept) { IsBackground = true, Name = "net accept" }.Start();
         return t;

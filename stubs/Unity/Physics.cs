@@ -12,7 +12,6 @@ public struct RaycastHit
     public Vector3 normal { get; set; }
     public float distance { get; set; }
     public Collider collider { get; set; }
-    public Transform transform => collider != null ? collider.transform : null;
 }
 
 public abstract class Collider : Component
@@ -45,19 +44,14 @@ public class BoxCollider : Collider
             // The box is scaled and rotated by its transform; its world bounds enclose the turned box
             // (exact for the quarter turns the stand-in scenes use).
             Transform t = transform;
-            Vector3 h = Vector3.Scale(size, t.lossyScale) * 0.5f;
-            Quaternion r = t.rotation;
-            Vector3 a = r * new Vector3(h.x, 0f, 0f), b = r * new Vector3(0f, h.y, 0f), c = r * new Vector3(0f, 0f, h.z);
-            var e = new Vector3(Math.Abs(a.x) + Math.Abs(b.x) + Math.Abs(c.x), Math.Abs(a.y) + Math.Abs(b.y) + Math.Abs(c.y),
-                Math.Abs(a.z) + Math.Abs(b.z) + Math.Abs(c.z));
-            return new Bounds(t.TransformPoint(center), e * 2f);
+            return new Bounds(t.TransformPoint(center), Physics.Turned(t.rotation, Vector3.Scale(size, t.lossyScale) * 0.5f) * 2f);
         }
     }
 }
 
 public static class Physics
 {
-    public const int DefaultRaycastLayers = ~(1 << 2), AllLayers = -1, IgnoreRaycastLayer = 1 << 2;
+    public const int DefaultRaycastLayers = ~(1 << 2);
     /// <summary>Unity's project default: queries see triggers unless told to ignore them.</summary>
     public static bool queriesHitTriggers = true;
 
@@ -102,6 +96,14 @@ public static class Physics
         return true;
     }
 
+    /// <summary>Half-extents of the axis-aligned box round a box of half-extents h turned by r.</summary>
+    internal static Vector3 Turned(Quaternion r, Vector3 h)
+    {
+        Vector3 a = r * new Vector3(h.x, 0f, 0f), b = r * new Vector3(0f, h.y, 0f), c = r * new Vector3(0f, 0f, h.z);
+        return new Vector3(Math.Abs(a.x) + Math.Abs(b.x) + Math.Abs(c.x), Math.Abs(a.y) + Math.Abs(b.y) + Math.Abs(c.y),
+            Math.Abs(a.z) + Math.Abs(b.z) + Math.Abs(c.z));
+    }
+
     static float At(Vector3 v, int i) => i == 0 ? v.x : i == 1 ? v.y : v.z;
 
     static List<RaycastHit> Hits(Vector3 origin, Vector3 direction, float radius, float maxDistance, int mask,
@@ -136,10 +138,6 @@ public static class Physics
         int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         => Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
-    public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = float.PositiveInfinity,
-        int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        => Raycast(ray.origin, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
-
     /// <summary>Every hit along the ray, in no particular order (as Unity).</summary>
     public static RaycastHit[] RaycastAll(Vector3 origin, Vector3 direction, float maxDistance = float.PositiveInfinity,
         int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
@@ -147,14 +145,7 @@ public static class Physics
 
     public static bool Linecast(Vector3 start, Vector3 end, int layerMask = DefaultRaycastLayers,
         QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        => Linecast(start, end, out _, layerMask, queryTriggerInteraction);
-
-    public static bool Linecast(Vector3 start, Vector3 end, out RaycastHit hitInfo, int layerMask = DefaultRaycastLayers,
-        QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-    {
-        Vector3 d = end - start;
-        return Raycast(start, d, out hitInfo, d.magnitude, layerMask, queryTriggerInteraction);
-    }
+        => Raycast(start, end - start, (end - start).magnitude, layerMask, queryTriggerInteraction);
 
     /// <summary>The sphere is swept as a box grown by its radius: a little generous at box corners.</summary>
     public static bool SphereCast(Vector3 origin, float radius, Vector3 direction, out RaycastHit hitInfo,
@@ -167,10 +158,7 @@ public static class Physics
     {
         // A turned box is taken as the axis-aligned box around it; default(Quaternion) counts as no turn.
         Quaternion r = orientation.w == 0f && orientation.x == 0f && orientation.y == 0f && orientation.z == 0f ? Quaternion.identity : orientation;
-        Vector3 a = r * new Vector3(halfExtents.x, 0f, 0f), b = r * new Vector3(0f, halfExtents.y, 0f), c = r * new Vector3(0f, 0f, halfExtents.z);
-        var e = new Vector3(Math.Abs(a.x) + Math.Abs(b.x) + Math.Abs(c.x), Math.Abs(a.y) + Math.Abs(b.y) + Math.Abs(c.y),
-            Math.Abs(a.z) + Math.Abs(b.z) + Math.Abs(c.z));
-        Vector3 mn = center - e, mx = center + e;
+        Vector3 e = Turned(r, halfExtents), mn = center - e, mx = center + e;
         foreach (Collider col in Live(layerMask, queryTriggerInteraction))
         {
             Bounds bb = col.bounds;
