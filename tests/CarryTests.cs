@@ -6,6 +6,7 @@ using RockyCompanion;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Xunit;
+using static Tests.Game;
 
 namespace Tests;
 
@@ -16,9 +17,6 @@ public class CarryTests
     readonly Game _g;
     public CarryTests(Game g) { _g = g; }
 
-    static PlayerControllerB Me => GameNetworkManager.Instance.localPlayerController;
-    static Rocky R => Rocky.Instance;
-    static string At(Vector3 v) => FormattableString.Invariant($"{v.x} {v.y} {v.z}");
     static GrabbableObject Item(string name) => System.Linq.Enumerable.First(UnityEngine.Object.FindObjectsOfType<GrabbableObject>(), x => x.name == name);
     static bool OnShell(GrabbableObject g) => g.parentObject != null && g.parentObject.name.StartsWith("RockyCarry");
     static T Field<T>(string name) => (T)typeof(Carry).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);

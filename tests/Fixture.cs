@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Example;
+using GameNetcodeStuff;
 using RockyCompanion;
 using UnityEngine;
 using Xunit;
@@ -21,6 +22,11 @@ public sealed class Game
     {
         Capture(() => Host.Start(new[] { "inpututils", "modmenu", "dawnlib" }));
     }
+
+    // What the tests look at most: this machine's player, Rocky, and a place as the commands take it.
+    internal static PlayerControllerB Me => GameNetworkManager.Instance.localPlayerController;
+    internal static Rocky R => Rocky.Instance;
+    internal static string At(Vector3 v) => FormattableString.Invariant($"{v.x} {v.y} {v.z}");
 
     /// <summary>Runs the example's commands, one a line, and returns what they printed.</summary>
     public string Run(params string[] lines) => Capture(() => { foreach (string l in lines) Host.Run(l); });

@@ -6,6 +6,7 @@ using GameNetcodeStuff;
 using RockyCompanion;
 using UnityEngine;
 using Xunit;
+using static Tests.Game;
 
 namespace Tests;
 
@@ -17,9 +18,6 @@ public class FollowTests
     readonly Game _g;
     public FollowTests(Game g) { _g = g; }
 
-    static PlayerControllerB Me => GameNetworkManager.Instance.localPlayerController;
-    static Rocky R => Rocky.Instance;
-    static string At(Vector3 v) => FormattableString.Invariant($"{v.x} {v.y} {v.z}");
     static Vector3 Flat(Vector3 v) => new(v.x, 0f, v.z);
     const BindingFlags Any = BindingFlags.NonPublic | BindingFlags.Instance;
     static object Call(string method, params object[] args) => typeof(Rocky).GetMethod(method, Any).Invoke(R, args);

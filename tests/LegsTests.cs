@@ -4,6 +4,7 @@ using System.Reflection;
 using RockyCompanion;
 using UnityEngine;
 using Xunit;
+using static Tests.Game;
 
 namespace Tests;
 
@@ -15,7 +16,6 @@ public class LegsTests
     public LegsTests(Game game) { _game = game; }
 
     const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance;
-    static Rocky R => Rocky.Instance;
     static Transform Root => R.transform;
     static Transform Body => R.GetComponentsInChildren<Transform>(true).First(t => t.name == "Body");
     static Transform[] Bones(string name)

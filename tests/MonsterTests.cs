@@ -6,6 +6,7 @@ using HarmonyLib;
 using RockyCompanion;
 using UnityEngine;
 using Xunit;
+using static Tests.Game;
 
 namespace Tests;
 
@@ -20,8 +21,6 @@ public class MonsterTests
     string _log = "";
     public MonsterTests(Game game) { _game = game; }
 
-    static Rocky R => Rocky.Instance;
-    static PlayerControllerB Me => GameNetworkManager.Instance.localPlayerController;
     static EnemyAI E(int n) => Enemies.Get(n);
 
     /// <summary>Landed, Rocky awake (idle in the ship at about (-4.25, 0, -0.75)).</summary>

@@ -9,6 +9,7 @@ using RockyCompanion;
 using Unity.Netcode;
 using UnityEngine;
 using Xunit;
+using static Tests.Game;
 
 namespace Tests;
 
@@ -19,10 +20,7 @@ public class RoundTests
     readonly Game _g;
     public RoundTests(Game g) { _g = g; }
 
-    static PlayerControllerB Me => GameNetworkManager.Instance.localPlayerController;
     static Terminal Term => UnityEngine.Object.FindObjectOfType<Terminal>();
-    static Rocky R => Rocky.Instance;
-    static string At(Vector3 v) => FormattableString.Invariant($"{v.x} {v.y} {v.z}");
 
     // The local player steps up beside him, on the room's side.
     void Beside()

@@ -3,6 +3,7 @@ using GameNetcodeStuff;
 using RockyCompanion;
 using UnityEngine;
 using Xunit;
+using static Tests.Game;
 
 namespace Tests;
 
@@ -16,8 +17,6 @@ public class TacticsTests
     readonly Game _game;
     public TacticsTests(Game game) { _game = game; }
 
-    static Rocky R => Rocky.Instance;
-    static PlayerControllerB Me => GameNetworkManager.Instance.localPlayerController;
     static float Flat(Vector3 a, Vector3 b) { a.y = b.y = 0f; return Vector3.Distance(a, b); }
 
     /// <summary>Bought, landed, fist-bumped, and following you out to open ground south of the ship, at
