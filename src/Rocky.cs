@@ -104,7 +104,7 @@ namespace RockyCompanion
         // the most room around it, away from doors and spawns. It is chosen once
         // (see SleepWorld).
         private static Vector3? _sleepLocal;
-        private static Vector3 _roomSig;
+        private static Vector3? _roomSig;
 
         public static void Spawn()
         {
@@ -118,8 +118,9 @@ namespace RockyCompanion
             if (Instance != null) Destroy(Instance.gameObject);
             Instance = null;
             HasState = false;
-            // The next spawn chooses its sleep spot again.
+            // The next spawn chooses its sleep spot again, in the room it finds.
             _sleepLocal = null;
+            _roomSig = null;
             Fend.Reset();
             Tactics.Reset();
             Fight.Reset();
@@ -366,7 +367,7 @@ namespace RockyCompanion
             Vector3 sig = sor.shipInnerRoomBounds != null
                 ? sor.shipInnerRoomBounds.bounds.size + ship.InverseTransformPoint(sor.shipInnerRoomBounds.bounds.center)
                 : Vector3.zero;
-            if (_sleepLocal.HasValue && (sig - _roomSig).sqrMagnitude > 0.01f)
+            if (_sleepLocal.HasValue && _roomSig.HasValue && (sig - _roomSig.Value).sqrMagnitude > 0.01f)
             {
                 _sleepLocal = null;
                 Plugin.Log.LogInfo("Rocky: the ship's room changed; finding a new sleep spot.");

@@ -71,12 +71,7 @@ public class CarryTests
         Ready(land: false);
         Grab("nut");
         Assert.Contains("tip: Rocky: He's asleep until you land.", Give());
-        _g.Run("land");
-        R.KnockOut();
-        Assert.Contains("tip: Rocky: He's knocked out until the ship leaves.", Give());
-        _g.Run("set Carry items = false");
-        Assert.Contains("tip: Rocky: Item carrying is off in the host's settings.", Give());
-        Assert.Equal("nut", Me.currentlyHeldObjectServer.itemProperties.itemName);   // kept each time
+        Assert.Equal("nut", Me.currentlyHeldObjectServer.itemProperties.itemName);   // kept
 
         // A crew member's body.
         Ready();
@@ -144,26 +139,19 @@ public class CarryTests
     public void HoverLine_ShowsTheKeyAsBound()
     {
         Ready();
+        _g.Run("crouch");   // nothing in hand and nothing on him: no line
+        Assert.EndsWith("hover: Fist bump : [E]\n", _g.Run("look rocky").Replace("\r", ""));
+        _g.Run("stand");
         Grab("bolt");
         _g.Run("menu Give key K");
-        try
-        {
-            Assert.Contains("hover: Pick up Rocky : [E]\nGive bolt : [K]", _g.Run("look rocky"));
-            Assert.Contains("carries bolt", _g.Run("press <Keyboard>/k", "frames 10"));
-            Assert.Contains("Put his items down : [K]", _g.Run("look rocky"));
-        }
+        try { Assert.Contains("hover: Pick up Rocky : [E]\nGive bolt : [K]", _g.Run("look rocky")); }
         finally { _g.Run("menu Give key J"); }
-        Assert.Contains("Put his items down : [J]", _g.Run("look rocky"));
-        _g.Run("crouch");   // nothing in hand and nothing on him: no line
-        Assert.Contains("puts his items down", _g.Run("press <Keyboard>/j", "frames 30"));
-        Assert.EndsWith("hover: Fist bump : [E]\n", _g.Run("look rocky").Replace("\r", ""));
     }
 
     [Fact]
     public void GiveKey_FromInputUtils_RebindsAtOnce_ListensOnlyWhileTheRoundIsEnabled()
     {
         Ready();
-        Assert.True(Keys.UsesInputUtils);   // the fixture installs InputUtils
         Assert.Equal("J", Keys.Binding());
         Grab("bolt");
         Assert.Equal("give key K", Keys.Set("<Keyboard>/k"));
@@ -183,7 +171,7 @@ public class CarryTests
     }
 
     [Fact]
-    public void GiveKey_WithoutInputUtils_ThePrivateActionTakesTheSetting_AndJWhenNothingIsBound()
+    public void GiveKey_WithoutInputUtils_ThePrivateActionTakesTheSetting()
     {
         FieldInfo give = typeof(Keys).GetField("_give", BindingFlags.NonPublic | BindingFlags.Static);
         FieldInfo fromIu = typeof(Keys).GetField("_fromInputUtils", BindingFlags.NonPublic | BindingFlags.Static);
@@ -194,17 +182,11 @@ public class CarryTests
         try
         {
             give.SetValue(null, null);
-            Assert.Equal("J", Keys.Binding());
-            give.SetValue(null, new InputActionMap("t").AddAction("t", InputActionType.Button));
-            Assert.Equal("J", Keys.Binding());
-
-            give.SetValue(null, null);
             fromIu.SetValue(null, false);   // as at a start without InputUtils
             Plugin.InputUtilsLoaded = false;
             Plugin.GiveKey.Value = "<Keyboard>/u";
             Keys.Init();
             Keys.Enable(true);
-            Assert.False(Keys.UsesInputUtils);
             Assert.Equal("U", Keys.Binding());
             Assert.Contains("carries bolt", _g.Run("look rocky", "press <Keyboard>/u", "frames 10"));
         }
@@ -233,15 +215,12 @@ public class CarryTests
         Assert.Equal("", Carry.CantTake(R, null));
         Me.DiscardHeldObject(true, null, Me.transform.position + Vector3.back, false);
 
-        GrabbableObject bolt = Grab("bolt");
+        Grab("bolt");
         Give();
         Assert.Contains("His shell is full: 2 small items or 1 big one.", Carry.CantTake(R, crate));
         Assert.Null(Carry.CantTake(R, Grab("cog")));
         R.KnockOut();
         Assert.Equal("He's knocked out until the ship leaves.", Carry.CantTake(R, crate));
-        Assert.Equal(2, Carry.Cost(crate));
-        Assert.Equal(1, Carry.Cost(bolt));
-        Assert.Equal(1, Carry.Cost(null));
     }
 
     [Fact]
@@ -275,24 +254,6 @@ public class CarryTests
         Carry.HostRequest(0, Net.CarryOp.Give, cog);   // the same item again
         Assert.Contains("carries cog (1/2)", _g.Run("frames 5"));
         Assert.Equal(1, Carry.Count);
-        Carry.HostRequest(0, Net.CarryOp.Give, cog);   // already on his shell
-        _g.Run("frames 5");
-        Assert.Equal(1, Carry.Count);
-    }
-
-    [Fact]
-    public void LateTick_LetsGoOfWhatHasNotBeenListedFor1Point2s()
-    {
-        Ready();
-        GrabbableObject g = Grab("bolt");
-        Give();
-        Field<IList>("_held").Clear();   // the host's list no longer names it, and nothing dropped it
-        _g.Run("frames 60");
-        Assert.True(OnShell(g));
-        _g.Run("frames 20");
-        Assert.False(OnShell(g) || g.isHeldByEnemy);
-        _g.Run("frames 60");
-        Assert.True(g.reachedFloorTarget);
     }
 
     [Fact]

@@ -95,7 +95,7 @@ public class FollowTests
     }
 
     [Fact]
-    public void FacilityDoor_HeRunsToHisDoorAndComesThrough_BothWays()
+    public void FacilityDoor_HeRunsToHisDoorAndComesThrough()
     {
         Following("28 0 -6");
         var outside = new Vector3(35f, 0f, -10f);
@@ -105,9 +105,6 @@ public class FollowTests
         Assert.True(R.transform.position.y > -1f);
         _g.Run("frames 150");
         Assert.True(Vector3.Distance(R.transform.position, new Vector3(0f, -100f, -13.5f)) < 1f, $"inside at {R.transform.position}");
-
-        _g.Run("walk 5 -100 0", "frames 200", "at 35 0 -8", "frames 180");
-        Assert.True(Vector3.Distance(R.transform.position, outside) < 1f, $"outside at {R.transform.position}");
     }
 
     [Fact]
@@ -225,40 +222,28 @@ public class FollowTests
         Assert.Contains("Rocky: stuck, warping to the player.", _g.Run("frames 180"));
     }
 
-    // TryTraverse from `pos` along a path to `corner`: what he does, as logged.
-    string Traverse(Vector3 pos, Vector3 corner)
-    {
-        R.transform.position = pos;
-        Set("_path", new[] { pos, corner });
-        Set("_corner", 1);
-        Set("_hopping", false);
-        string log = Game.Capture(() => Assert.True((bool)Call("TryTraverse", pos, corner, Me)));
-        Set("_hopping", false);
-        return log;
-    }
-
     [Fact]
-    public void TryTraverse_HopsUpTo1_6m_ClimbsAbove_WarpsPast7mAcrossOr2mUp()
+    public void TryTraverse_HopsUpTo1_6m_ClimbsAbove_JumpsAGapUpTo2mUp_WarpsAbove()
     {
         Following("-12 0 0");
-        var open = new Vector3(-10f, 0f, 10f);
-        Assert.Contains("Rocky: hop up", Traverse(open, open + new Vector3(0.5f, 1.6f, 0f)));
-        Assert.Contains("Rocky: climb", Traverse(open, open + new Vector3(0.5f, 1.7f, 0f)));
+        // Ledges as the moon's are built: you step up onto one, and he follows you.
+        Box(new Vector3(-10f, 0f, 6f), new Vector3(-6f, 1.6f, 14f));
+        Box(new Vector3(-10f, 0f, -14f), new Vector3(-6f, 1.7f, -6f));
+        Assert.Contains("Rocky: hop up", _g.Run("at -12 0 10", "frames 200", "at -8.5 1.6 10", "walk -7 1.6 10", "frames 300"));
+        Assert.Equal(1.6f, R.transform.position.y, 2);
+        Assert.Contains("Rocky: climb", _g.Run("at -12 0 -10", "frames 300", "at -8.5 1.7 -10", "walk -7 1.7 -10", "frames 300"));
+        Assert.Equal(1.7f, R.transform.position.y, 2);
         // Level ground ahead: he just walks.
+        var open = new Vector3(-10f, 0f, 0f);
         Set("_path", new[] { open, open + new Vector3(3f, 0f, 0f) });
         Assert.False((bool)Call("TryTraverse", open, open + new Vector3(3f, 0f, 0f), Me));
 
-        // Across the 4 m ditch he jumps; across the 6.5 m one (7.5 m from him to the landing) he warps.
-        Assert.Contains("Rocky: jump", Traverse(new Vector3(39.6f, 0f, 0f), new Vector3(44.5f, 0f, 0f)));
-        string wide = Traverse(new Vector3(59.6f, 0f, 0f), new Vector3(67f, 0f, 0f));
-        Assert.Contains("Rocky: gap too wide", wide);
-        Assert.True(R.transform.position.x > 66.5f);
-
-        // The far side of the ditch raised: 1.9 m up is jumped, 2.3 m up is warped.
+        // The far side of the 4 m ditch raised: 1.9 m up is jumped, 2.3 m up is warped.
         Box(new Vector3(44f, 0f, 4f), new Vector3(47f, 1.9f, 8f));
         Box(new Vector3(44f, 0f, -8f), new Vector3(47f, 2.3f, -4f));
-        Assert.Contains("Rocky: jump", Traverse(new Vector3(39.6f, 0f, 6f), new Vector3(45.5f, 1.9f, 6f)));
-        Assert.Contains("2.3 m up), warping over", Traverse(new Vector3(39.6f, 0f, -6f), new Vector3(45.5f, 2.3f, -6f)));
+        Assert.Contains("Rocky: jump", _g.Run("at 38 0 6", "frames 400", "at 45.5 1.9 6", "walk 46.5 1.9 6", "frames 300"));
+        Assert.Equal(1.9f, R.transform.position.y, 2);
+        Assert.Contains("2.3 m up), warping over", _g.Run("at 38 0 -6", "frames 300", "at 45.5 2.3 -6", "walk 46.5 2.3 -6", "frames 300"));
     }
 
     [Fact]

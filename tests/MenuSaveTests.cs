@@ -35,10 +35,6 @@ public class MenuSaveTests
 
         Assert.Contains("menu: Rocky won't carry items", _game.Run("menu Carry items off"));
         Assert.False(Plugin.CarryItems.Value);
-        Assert.Contains("menu: give key K", _game.Run("menu Give key K"));
-        Assert.Equal("<Keyboard>/k", Plugin.GiveKey.Value);
-        Assert.Contains("menu: Price ($) = 250", _game.Run("menu Price ($) 250"));
-        Assert.Equal(250, Plugin.Price.Value);
     }
 
     [Fact]

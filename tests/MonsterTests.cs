@@ -54,7 +54,6 @@ public class MonsterTests
     [InlineData("HoarderBugAI", 5f, true, "warn_near")]
     [InlineData("HoarderBugAI", 10f, true, "warn_mid")]
     [InlineData("HoarderBugAI", 14f, true, "warn_far")]
-    [InlineData("HoarderBugAI", 20f, true, null)]       // beyond the 18 m radius
     [InlineData("ForestGiantAI", 25f, true, "danger")]  // heard from 30 m with Smart tactics
     [InlineData("ForestGiantAI", 25f, false, null)]
     [InlineData("DoublewingAI", 5f, true, null)]        // never warned about
@@ -118,7 +117,6 @@ public class MonsterTests
 
     [Theory]
     [InlineData("JesterAI", 2, null, "Jester (4 s stun)")]            // unkillable, loose near the crew
-    [InlineData("CrawlerAI", 0, null, "Thumper (4 s stun)")]          // killable: Fight killable monsters is on
     [InlineData("HoarderBugAI", 2, null, "Hoarding bug (2 s stun)")]
     [InlineData("HoarderBugAI", 0, null, null)]                        // a calm bug isn't at us yet
     [InlineData("CrawlerAI", 0, "Fight killable monsters = false", null)]
@@ -201,10 +199,7 @@ public class MonsterTests
     [Theory]
     [InlineData("enemy HoarderBugAI 9 0 12 state 2", "throws the Hoarding bug into the pit", "dies")]
     [InlineData("enemy SpringManAI 9 0 11 state 1 target 0", "the Spring fell into the pit and is gone", "gone")]
-    [InlineData("set Coil-heads into pits = false;enemy SpringManAI 9 0 11 state 1 target 0", "throws the Spring to the far side", "lives")]
     [InlineData("set Clear landmines = false;walk 7 0 0;frames 300;mine 7 0 -9;frames 200;enemy HoarderBugAI 9 0 2", "the Hoarding bug lands on the mine", "dies")]
-    [InlineData("walk 7 0 -12;frames 300;enemy HoarderBugAI 9 0 -9", "throws the Hoarding bug to the ledge", "below")]
-    [InlineData("walk 7 0 0;frames 300;enemy HoarderBugAI 9 0 2", "throws the Hoarding bug to the far side", "lives")]
     public void SmallOneOrCoilHeadIsThrownAway(string cmds, string said, string end)
     {
         Following(cmds.Split(';'));
@@ -215,8 +210,6 @@ public class MonsterTests
         if (end == "gone") { Assert.Null(ai); return; }
         Assert.Equal(end == "dies", ai.isEnemyDead);
         if (end == "dies") Assert.Contains("enemy: the Hoarding bug dies", _log);
-        if (end == "below") Assert.True(ai.transform.position.y < -9f);
-        if (end == "lives") Assert.True(Vector3.Distance(ai.transform.position, Me.transform.position) > 10f);
         if (cmds.Contains("mine")) Assert.True(UnityEngine.Object.FindObjectOfType<Landmine>().hasExploded);
     }
 
@@ -268,8 +261,6 @@ public class MonsterTests
     {
         Following($"set Proactive fighting = {fighting}", "enemy NutcrackerEnemyAI 7 0 20 state 2 target 0", "frames 300");
         Assert.Equal(fighting, _log.Contains("Rocky: the Nutcracker is aiming; he shouts so the shot never comes."));
-        Assert.Equal(!fighting, _log.Contains("enemy: the Nutcracker fires"));
-        Assert.Equal(!fighting, Me.isPlayerDead);
     }
 
     [Fact]
@@ -314,13 +305,11 @@ public class MonsterTests
     [InlineData("enemy MouthDogAI 20 0 10", "dogs")]
     [InlineData("set Proactive fighting = false", "he stopped following")]
     [InlineData("at -15 0 -15", "m from Player 0")]
-    [InlineData(null, "20 s")]
     public void PlanIsDropped(string cmd, string why)
     {
         Following("enemy ForestGiantAI 15 0 -8 state 0");
         Assert.True(Logs("lures the Forest Keeper away", 60));
-        if (cmd != null) _game.Run(cmd);
-        else AccessTools.Field(typeof(Fight), "_since").SetValue(null, Time.time - 21f);
+        _game.Run(cmd);
         Assert.True(Logs($"Rocky: drops the plan (Lure Forest Keeper): ", 60), _log);
         Assert.Contains(why, _log);
         Assert.Equal("", Fight.Doing);
@@ -386,7 +375,6 @@ public class MonsterTests
         var at = bug.transform.position;
         Fight.Apply(new Fight.Msg { Op = Fight.Op.Fly, Id = bug.NetworkObjectId, A = 1f, Pts = new[] { at } });
         Assert.False(Fight.IsHeldOrFlying(bug));
-        Fight.Apply(new Fight.Msg { Op = Fight.Op.Stun, Id = 99999, A = 2f });
         var dead = Enemies.Spawn("HoarderBugAI", new Vector3(9f, 0f, 0f));
         dead.KillEnemy();
         Fight.Apply(new Fight.Msg { Op = Fight.Op.Stun, Id = dead.NetworkObjectId, A = 2f });

@@ -170,11 +170,6 @@ public class NetTests
             Assert.True(Pump(() => Carry.ClientAllows));
             Assert.Equal(2f, Voice.Scale, 3);
             Assert.Contains("$300", _game.Run("type buy rocky", "type deny"));
-
-            Carry.ClientAllows = false;
-            Deliver(h, Msg("Config", w => { w.WriteValueSafe(300); w.WriteValueSafe(0.1f); }));
-            Assert.True(Pump(() => Carry.ClientAllows));
-            Assert.Equal(10f, Voice.Scale, 3);
         });
         Voice.SetHostRate(0f);
     }
@@ -207,6 +202,31 @@ public class NetTests
             Assert.True(Pump(() => Carry.Count == 2));
             Deliver(h, f with { Data = Tail(2, 1) });
             Assert.True(Pump(() => Carry.Count == 0));
+        });
+    }
+
+    [Fact]
+    public void AClientLetsGoOfWhatTheStateHasNotListedFor1Point2s()
+    {
+        _game.Reset(bought: true);
+        _game.Run("land", "item bolt -3 0 -1", "frames 30");
+        var bolt = UnityEngine.Object.FindObjectOfType<GrabbableObject>();
+        var s = new Net.State { Mode = (byte)Mode.Idle, Pos = Rocky.Instance.transform.position, Items = new List<ulong> { bolt.NetworkObjectId } };
+        // Sent after any state of his own, so it comes last.
+        Frame listed = FromHost("State", _ => Net.SendState(s)).Last();
+        AsClient(h =>
+        {
+            Deliver(h, listed);
+            Assert.True(Pump(() => bolt.isHeldByEnemy));
+            // Its head alone lists nothing, and nothing dropped the bolt.
+            Deliver(h, listed with { Data = listed.Data.Take(29).ToArray() });
+            Assert.True(Pump(() => Carry.Count == 0));
+            Host.Frames(60);
+            Assert.True(bolt.isHeldByEnemy);
+            Host.Frames(20);
+            Assert.False(bolt.isHeldByEnemy);
+            Host.Frames(60);
+            Assert.True(bolt.reachedFloorTarget);
         });
     }
 

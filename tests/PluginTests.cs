@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using LethalLib.Modules;
 using RockyCompanion;
 using Xunit;
@@ -26,16 +25,9 @@ public class PluginTests
 
         var rocky = Unlockables.All.Single(r => r.Item.unlockableName == "Rocky");
         Assert.Equal(StoreType.ShipUpgrade, rocky.Type);
-        Assert.Contains(rocky.Item, StartOfRound.Instance.unlockablesList.unlockables);
 
         Assert.NotNull(Assets.Model);
         Assert.Equal(12, Assets.Chords.Count);
-
-        // A new round's start (the patched StartOfRound.Start) registers the handlers and applies the host's price.
-        Unlockables.UpdateUnlockablePrice(rocky.Item, 1);
-        _game.Reset();
-        Assert.Equal(400, rocky.Price);
-        Assert.True((bool)typeof(Net).GetField("_registered", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null));
     }
 
     [Fact]

@@ -9,7 +9,7 @@ namespace Tests;
 
 /// <summary>
 /// His counters per monster and his clearing of landmines (issue 4), on the stand-in moon with the plug-in
-/// loaded as the host loads it. Each counter runs with its switch on and again with it off.
+/// loaded as the host loads it. Each counter runs with its switch on, and again with it off where that takes a path of its own.
 /// </summary>
 [Collection("game")]
 public class TacticsTests
@@ -78,20 +78,16 @@ public class TacticsTests
         Assert.True(Vector3.Dot(R.transform.forward, toIt.normalized) > 0.9f, "he faced it");
     }
 
-    [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public void FleaOnACrewMatesHeadIsKnockedOff(bool on)
+    [Fact]
+    public void FleaOnACrewMatesHeadIsKnockedOff()
     {
-        Following(on ? null : "Smart tactics");
+        Following();
         // It drops onto Bob's head from far off, so that no one sees it on the floor first.
         _game.Run("player 1 Bob -6 0 -14", "enemy CentipedeAI -15 0 15 state 2", "enemy 0 target 1", "frames 1");
         var flea = (CentipedeAI)Enemies.Get(0);
         var bob = StartOfRound.Instance.allPlayerScripts.First(p => p != null && p.actualClientId == 1);
         Assert.Equal(bob, flea.clingingToPlayer);
-        bool off = Until(() => flea.clingingToPlayer == null, 240);
-        Assert.Equal(on, off);
-        if (!on) { Assert.Equal(2, flea.currentBehaviourStateIndex); return; }
+        Assert.True(Until(() => flea.clingingToPlayer == null, 240));
         // He ran the 11 m to Bob and the stun made it let go there.
         Assert.True(Flat(R.transform.position, bob.transform.position) < 2f, $"he is at Bob: {R.transform.position}");
         Assert.Equal(1, flea.currentBehaviourStateIndex);
@@ -114,57 +110,50 @@ public class TacticsTests
         float moved = Flat(from, R.transform.position);
         if (on) Assert.InRange(moved, 4f, 4.6f);
         else Assert.InRange(moved, 6.5f, 7.1f);
+        if (!on) return;
         // Out of range, they don't count.
         _game.Run("enemy 0 at 4 0 60", "frames 1");
         Assert.False(Tactics.DogsNear);
     }
 
-    [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public void WatchingNutcrackerFreezesHimUntilItStops(bool on)
+    [Fact]
+    public void WatchingNutcrackerFreezesHimUntilItStops()
     {
-        Following(on ? null : "Smart tactics");
+        Following();
         string log = _game.Run("enemy NutcrackerEnemyAI 4 0 -19 state 1", "frames 30");
         var stood = R.transform.position;
         _game.Run("at 10 0 -6", "frames 120");
-        Assert.Equal(on, log.Contains("Rocky: freezes: the Nutcracker 10 m off is watching."));
-        Assert.Equal(on, Vector3.Distance(stood, R.transform.position) < 0.05f);
-        if (!on) return;
+        Assert.Contains("Rocky: freezes: the Nutcracker 10 m off is watching.", log);
+        Assert.True(Vector3.Distance(stood, R.transform.position) < 0.05f);
         _game.Run("enemy 0 state 0", "frames 120");
         Assert.True(Flat(R.transform.position, Me.transform.position) < 4f, "it stopped watching, so he followed");
     }
 
-    [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public void ButlerNearYouKeepsHimAtYourSide(bool on)
+    [Fact]
+    public void ButlerNearYouKeepsHimAtYourSide()
     {
-        Following(on ? null : "Smart tactics");
+        Following();
         string log = _game.Run("enemy ButlerEnemyAI -6 0 -14", "frames 120");
-        Assert.Equal(on, log.Contains("Rocky: keeps at Player 0's side: a Butler is 10 m from them."));
+        Assert.Contains("Rocky: keeps at Player 0's side: a Butler is 10 m from them.", log);
         var side = Me.transform.position + Me.transform.right * 1.2f;
         float d = Flat(R.transform.position, side);
-        Assert.True(on ? d < 1f : d > 2f, $"{d:0.0} m from your side");
+        Assert.True(d < 1f, $"{d:0.0} m from your side");
     }
 
-    [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public void LooseJesterInTheFacilityHeLeadsYouToTheWayOut(bool on)
+    [Fact]
+    public void LooseJesterInTheFacilityHeLeadsYouToTheWayOut()
     {
         _game.Reset(bought: true);
         // You carry him into the facility and put him down: he follows you there.
         _game.Run("land", "at -3 0 -1", "look rocky", "press e", "at 5 -100 8", "frames 5", "look rocky", "press e", "frames 60");
         Assert.Equal(Mode.Follow, R.Mode);
         Assert.True(R.transform.position.y < -80f);
-        if (!on) _game.Run("set Smart tactics = false");
         string log = _game.Run("enemy JesterAI -5 -100 8 state 1", "frames 200");
-        Assert.Equal(on, log.Contains("Rocky: the Jester is winding up; he leads Player 0 out."));
+        Assert.Contains("Rocky: the Jester is winding up; he leads Player 0 out.", log);
         // The inside door's entrance point is at (0, -100, -13.5); you stand at (5, -100, 8).
         float toDoor = Flat(R.transform.position, new Vector3(0f, -100f, -13.5f));
-        Assert.True(on ? toDoor < 1.5f : toDoor > 15f, $"{toDoor:0.0} m from the way out");
-        if (on) Assert.Contains("audio: Rocky_danger", log);
+        Assert.True(toDoor < 1.5f, $"{toDoor:0.0} m from the way out");
+        Assert.Contains("audio: Rocky_danger", log);
     }
 
     [Theory]

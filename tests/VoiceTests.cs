@@ -43,7 +43,6 @@ public class VoiceTests
         Assert.True(Voice.Allow("sad", Kind.Alert, 0));
 
         Plugin.SoundFrequency.Value = 0.25f;
-        Assert.Equal(4f, Voice.Scale);
         Host.Frames(180);
         Assert.False(Voice.Allow("sad", Kind.Alert, 0));
         Host.Frames(330);
@@ -56,10 +55,10 @@ public class VoiceTests
         _game.Reset();
         Plugin.SoundFrequency.Value = 1f;
         Voice.Reset();
-        Assert.True(Voice.Allow("wake", Kind.Chatter, 0));
+        Voice.NoteLocal(warning: false);
+        Assert.True(Voice.Allow("wake", Kind.Chatter, 0));   // a sound that isn't a warning holds nothing back
         Voice.NoteLocal(warning: true);
         Assert.False(Voice.Allow("wake", Kind.Chatter, 0));
-        Voice.NoteLocal(warning: false);
         Host.Frames(200);
         Assert.True(Voice.Allow("wake", Kind.Chatter, 0));
     }

@@ -12,18 +12,14 @@ namespace BepInEx
     {
         public string GUID { get; }
         public string Name { get; }
-        public string Version { get; }
-        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; this.Version = Version; }
+        public BepInPlugin(string GUID, string Name, string Version) { this.GUID = GUID; this.Name = Name; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
     public class BepInDependency : Attribute
     {
         [Flags] public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; }
-        public DependencyFlags Flags { get; }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
-        { this.DependencyGUID = DependencyGUID; this.Flags = Flags; }
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) { }
     }
 
     /// <summary>A plug-in's base: its own log source, named after the plug-in, and its own settings.</summary>
@@ -36,15 +32,15 @@ namespace BepInEx
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
             Logger = new ManualLogSource(meta?.Name ?? GetType().Name);
-            Config = new ConfigFile();
+            // BepInEx keeps each plug-in's settings in BepInEx/config/GUID.cfg.
+            Config = new ConfigFile(System.IO.Path.Combine("BepInEx", "config", meta?.GUID + ".cfg"));
         }
     }
 
     /// <summary>What the chainloader knows of a loaded plug-in.</summary>
     public class PluginInfo
     {
-        public string GUID;
-        public PluginInfo(string guid) { GUID = guid; }
+        public PluginInfo(string guid) { }
     }
 }
 
@@ -59,7 +55,7 @@ namespace BepInEx.Bootstrap
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { Error = 2, Warning = 4, Info = 16, Debug = 32 }
+    public enum LogLevel { Error = 2, Warning = 4, Info = 16 }
 
     /// <summary>Prints each line as BepInEx's console does: `[Level  :Source] message`.</summary>
     public class ManualLogSource

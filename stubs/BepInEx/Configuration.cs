@@ -1,8 +1,9 @@
-// Stand-in for BepInEx.Configuration (BepInEx, not available here): settings bound in memory, ranges that clamp, change events.
+// Stand-in for BepInEx.Configuration (BepInEx, not available here): settings bound in memory from the plug-in's settings file, ranges that clamp, change events.
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 
 namespace BepInEx.Configuration;
 
@@ -35,10 +36,8 @@ public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
 
 public class ConfigDescription
 {
-    public string Description { get; }
     public AcceptableValueBase AcceptableValues { get; }
-    public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
-    { Description = description; AcceptableValues = acceptableValues; }
+    public ConfigDescription(string description, AcceptableValueBase acceptableValues = null) { AcceptableValues = acceptableValues; }
 }
 
 public sealed class SettingChangedEventArgs : EventArgs
@@ -90,11 +89,27 @@ public sealed class ConfigEntry<T> : ConfigEntryBase
     public override object BoxedValue { get => Value; set => Value = (T)value; }
 }
 
-/// <summary>A plug-in's settings, kept in memory: every Bind adds an entry at its default.</summary>
+/// <summary>A plug-in's settings, kept in memory: every Bind adds an entry at the file's value, or at its default.
+/// The file is read once and never written.</summary>
 public class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntryBase>>
 {
     private readonly List<KeyValuePair<ConfigDefinition, ConfigEntryBase>> _entries = new();
+    private readonly Dictionary<(string, string), string> _saved = new();
     public event EventHandler<SettingChangedEventArgs> SettingChanged;
+
+    /// <summary>Reads BepInEx's form where the file is there: `[Section]` and `Key = Value` lines; `#` comments and blank lines are skipped.</summary>
+    public ConfigFile(string configPath)
+    {
+        if (!File.Exists(configPath)) return;
+        string section = "";
+        foreach (string raw in File.ReadAllLines(configPath))
+        {
+            string line = raw.Trim();
+            int eq = line.IndexOf('=');
+            if (line.StartsWith("[") && line.EndsWith("]")) section = line.Substring(1, line.Length - 2).Trim();
+            else if (!line.StartsWith("#") && eq > 0) _saved[(section, line.Substring(0, eq).Trim())] = line.Substring(eq + 1).Trim();
+        }
+    }
 
     public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
         Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -105,6 +120,8 @@ public class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntry
             if (kv.Key.Section == section && kv.Key.Key == key) return (ConfigEntry<T>)kv.Value;
         var def = new ConfigDefinition(section, key);
         var entry = new ConfigEntry<T>(this, def, defaultValue, configDescription);
+        // Bound before anyone listens, so the file's value raises no change.
+        if (_saved.TryGetValue((section, key), out string saved)) entry.SetSerializedValue(saved);
         _entries.Add(new(def, entry));
         return entry;
     }

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace LethalLib.Modules;
 
-public enum StoreType { None, ShipUpgrade, Decor }
+public enum StoreType { None, ShipUpgrade }
 
 public static class Unlockables
 {

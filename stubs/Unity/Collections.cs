@@ -1,4 +1,4 @@
 // Stand-in for Unity.Collections' Allocator (Unity package, not available here).
 namespace Unity.Collections;
 
-public enum Allocator { Invalid, None, Temp, TempJob, Persistent }
+public enum Allocator { Temp = 2 }

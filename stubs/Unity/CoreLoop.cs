@@ -11,7 +11,7 @@ public static class Time
     public static float time { get; internal set; }
     public static float deltaTime { get; internal set; }
     public static float unscaledTime { get; internal set; }
-    public static float timeScale { get; set; } = 1f;
+    public static float timeScale { get; } = 1f;
     public static int frameCount { get; internal set; }
 }
 
@@ -27,12 +27,8 @@ public static class Random
 /// <summary>The host's handle on Unity's loop (stand-in only).</summary>
 public static class StandIn
 {
-    /// <summary>Exceptions thrown out of Unity messages (Awake, Update...) and coroutines: logged, as
-    /// Unity logs them, and counted so that a test can see them.</summary>
-    public static int Exceptions;
     internal static void Report(Exception e)
     {
-        Exceptions++;
         Console.WriteLine($"Exception: {e}");
     }
 

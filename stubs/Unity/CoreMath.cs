@@ -7,7 +7,7 @@ namespace UnityEngine;
 public static class Mathf
 {
     public const float PI = MathF.PI, Deg2Rad = PI / 180f, Rad2Deg = 180f / PI, Epsilon = float.Epsilon;
-    public const float Infinity = float.PositiveInfinity, NegativeInfinity = float.NegativeInfinity;
+    public const float Infinity = float.PositiveInfinity;
     public static float Sin(float f) => MathF.Sin(f);
     public static float Cos(float f) => MathF.Cos(f);
     public static float Acos(float f) => MathF.Acos(f);
@@ -49,16 +49,12 @@ public static class Mathf
     }
 }
 
-public struct Vector2 : IEquatable<Vector2>
+public struct Vector2
 {
     public float x, y;
     public Vector2(float x, float y) { this.x = x; this.y = y; }
     public float sqrMagnitude => x * x + y * y;
     public float magnitude => MathF.Sqrt(sqrMagnitude);
-    public bool Equals(Vector2 o) => x == o.x && y == o.y;
-    public override bool Equals(object o) => o is Vector2 v && Equals(v);
-    public override int GetHashCode() => HashCode.Combine(x, y);
-    public override string ToString() => FormattableString.Invariant($"({x:F2}, {y:F2})");
 }
 
 public struct Vector3 : IEquatable<Vector3>
@@ -172,10 +168,9 @@ public struct Vector3Int : IEquatable<Vector3Int>
     public bool Equals(Vector3Int o) => this == o;
     public override bool Equals(object o) => o is Vector3Int v && Equals(v);
     public override int GetHashCode() => HashCode.Combine(x, y, z);
-    public override string ToString() => FormattableString.Invariant($"({x}, {y}, {z})");
 }
 
-public struct Quaternion : IEquatable<Quaternion>
+public struct Quaternion
 {
     public float x, y, z, w;
     public Quaternion(float x, float y, float z, float w) { this.x = x; this.y = y; this.z = z; this.w = w; }
@@ -234,7 +229,6 @@ public struct Quaternion : IEquatable<Quaternion>
             }
             return new Vector3(Wrap(ex * Mathf.Rad2Deg), Wrap(ey * Mathf.Rad2Deg), Wrap(ez * Mathf.Rad2Deg));
         }
-        set => this = Euler(value);
     }
     private static float Wrap(float a) { a = Mathf.Repeat(a, 360f); return a >= 360f ? 0f : a; }
 
@@ -278,19 +272,15 @@ public struct Quaternion : IEquatable<Quaternion>
         }
         return Normalize(q);
     }
-    public bool Equals(Quaternion o) => x == o.x && y == o.y && z == o.z && w == o.w;
-    public override bool Equals(object o) => o is Quaternion q && Equals(q);
-    public override int GetHashCode() => HashCode.Combine(x, y, z, w);
-    public override string ToString() => FormattableString.Invariant($"({x:F5}, {y:F5}, {z:F5}, {w:F5})");
 }
 
 public struct Bounds : IEquatable<Bounds>
 {
     public Vector3 center, extents;
     public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size * 0.5f; }
-    public Vector3 size { get => extents * 2f; set => extents = value * 0.5f; }
-    public Vector3 min { get => center - extents; set => SetMinMax(value, max); }
-    public Vector3 max { get => center + extents; set => SetMinMax(min, value); }
+    public Vector3 size { get => extents * 2f; }
+    public Vector3 min { get => center - extents; }
+    public Vector3 max { get => center + extents; }
     public void SetMinMax(Vector3 mn, Vector3 mx) { extents = (mx - mn) * 0.5f; center = mn + extents; }
     public bool Contains(Vector3 p)
     {
@@ -306,9 +296,6 @@ public struct Bounds : IEquatable<Bounds>
     public float SqrDistance(Vector3 p) => (ClosestPoint(p) - p).sqrMagnitude;
     public void Encapsulate(Vector3 p) => SetMinMax(Vector3.Min(min, p), Vector3.Max(max, p));
     public bool Equals(Bounds o) => center.Equals(o.center) && extents.Equals(o.extents);
-    public override bool Equals(object o) => o is Bounds b && Equals(b);
-    public override int GetHashCode() => HashCode.Combine(center, extents);
-    public override string ToString() => $"Center: {center}, Extents: {extents}";
 }
 
 public struct Ray
@@ -316,6 +303,5 @@ public struct Ray
     private Vector3 _direction;
     public Vector3 origin;
     public Ray(Vector3 origin, Vector3 direction) { this.origin = origin; _direction = direction.normalized; }
-    public Vector3 direction { get => _direction; set => _direction = value.normalized; }
-    public override string ToString() => $"Origin: {origin}, Dir: {_direction}";
+    public Vector3 direction { get => _direction; }
 }

@@ -26,14 +26,14 @@ public class Transform : Component
         get => _parent == null ? _lr : _parent.rotation * _lr;
         set => _lr = Quaternion.Normalize(_parent == null ? value : Quaternion.Inverse(_parent.rotation) * value);
     }
-    public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+    public Vector3 eulerAngles { get => rotation.eulerAngles; }
     // Like Unity's, approximate under rotated non-uniform scale: the product of the local scales.
     public Vector3 lossyScale => _parent == null ? _ls : Vector3.Scale(_parent.lossyScale, _ls);
-    public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+    public Vector3 forward { get => rotation * Vector3.forward; }
     public Vector3 right => rotation * Vector3.right;
     public Vector3 up => rotation * Vector3.up;
 
-    public Transform parent { get => _parent; set => SetParent(value, true); }
+    public Transform parent { get => _parent; }
     public Transform root { get { Transform t = this; while (t._parent != null) t = t._parent; return t; } }
     public bool IsChildOf(Transform p)
     {

@@ -5,9 +5,9 @@ using System.Linq;
 
 namespace UnityEngine.InputSystem;
 
-public enum InputActionType { Value, Button, PassThrough }
+public enum InputActionType { Value, Button }
 
-public enum InputActionPhase { Disabled, Waiting, Started, Performed, Canceled }
+public enum InputActionPhase { Performed = 3 }
 
 public struct InputBinding
 {
@@ -27,13 +27,9 @@ public class InputAction
     public InputAction(string name = null, InputActionType type = default, string binding = null,
         string interactions = null, string processors = null, string expectedControlType = null)
     {
-        this.name = name;
-        this.type = type;
         if (!string.IsNullOrEmpty(binding)) _bindings.Add(new InputBinding(binding));
     }
 
-    public string name { get; }
-    public InputActionType type { get; }
     public bool enabled { get; private set; }
     public IReadOnlyList<InputBinding> bindings => _bindings;
     public event Action<CallbackContext> performed;
@@ -73,12 +69,11 @@ public class InputAction
 
     internal bool Bound(string path) => _bindings.Any(b => string.Equals(b.effectivePath, path, StringComparison.OrdinalIgnoreCase));
 
-    internal void Perform() => performed?.Invoke(new CallbackContext(this, InputActionPhase.Performed));
+    internal void Perform() => performed?.Invoke(new CallbackContext(InputActionPhase.Performed));
 
     public struct CallbackContext
     {
-        internal CallbackContext(InputAction action, InputActionPhase phase) { this.action = action; this.phase = phase; }
-        public InputAction action { get; }
+        internal CallbackContext(InputActionPhase phase) { this.phase = phase; }
         public InputActionPhase phase { get; }
         public bool performed => phase == InputActionPhase.Performed;
     }
@@ -86,17 +81,12 @@ public class InputAction
 
 public class InputActionMap
 {
-    readonly List<InputAction> _actions = new();
-
-    public InputActionMap(string name = null) { this.name = name; }
-
-    public string name { get; }
+    public InputActionMap(string name = null) { }
 
     public InputAction AddAction(string name, InputActionType type = default, string binding = null, string interactions = null,
         string processors = null, string groups = null, string expectedControlLayout = null)
     {
         var a = new InputAction(name, type, binding);
-        _actions.Add(a);
         return a;
     }
 }

@@ -10,8 +10,6 @@ public struct NavMeshHit
 {
     public Vector3 position { get; set; }
     public Vector3 normal { get; set; }
-    public float distance { get; set; }
-    public bool hit { get; set; }
 }
 
 public class NavMeshPath
@@ -50,7 +48,7 @@ public static class NavMesh
         hit = default;
         NavGrid g = NavGrid.Current();
         if (g.Nearest(sourcePosition, maxDistance, out _, out Vector3 q) < 0) return false;
-        hit = new NavMeshHit { position = q, normal = Vector3.up, distance = Vector3.Distance(q, sourcePosition), hit = true };
+        hit = new NavMeshHit { position = q, normal = Vector3.up };
         return true;
     }
 
@@ -87,7 +85,7 @@ public static class NavMesh
         NavGrid g = NavGrid.Current();
         int s = g.Nearest(sourcePosition, 1f, out _, out Vector3 on);
         if (s < 0 || !g.ClosestEdge(s, on, out Vector3 p, out Vector3 n)) return false;
-        hit = new NavMeshHit { position = p, normal = n, distance = Vector3.Distance(p, on), hit = true };
+        hit = new NavMeshHit { position = p, normal = n };
         return true;
     }
 }

@@ -179,7 +179,7 @@ internal sealed class NavGrid
         Vector3 o = new(a.x, h, a.z), d = new(b.x - a.x, 0f, b.z - a.z);
         float len = d.magnitude;
         foreach (Bounds box in _boxes)
-            if (Physics.Cast(o, d / len, box, len, 0f, out _, out _)) return false;
+            if (Physics.Cast(o, d / len, box, len, 0f, out _)) return false;
         return true;
     }
 

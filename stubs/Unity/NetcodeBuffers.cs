@@ -6,7 +6,7 @@ using Unity.Collections;
 
 namespace Unity.Netcode;
 
-public enum NetworkDelivery { Unreliable, UnreliableSequenced, Reliable, ReliableSequenced, ReliableFragmentedSequenced }
+public enum NetworkDelivery { UnreliableSequenced = 1, ReliableSequenced = 3, ReliableFragmentedSequenced }
 
 /// <summary>
 /// A struct over a shared buffer, as Unity's is over a handle: copies (a `using var`, a lambda's
@@ -62,7 +62,7 @@ public struct FastBufferWriter : IDisposable
 /// Reads what a FastBufferWriter wrote. ReadValueSafe checks the end itself; ReadValue only reads
 /// inside what TryBeginRead allowed (Unity's check in the editor), so a missing TryBeginRead shows.
 /// </summary>
-public struct FastBufferReader : IDisposable
+public struct FastBufferReader
 {
     sealed class Buf { public byte[] Data; public int Pos, Allowed; }
     readonly Buf _b;
@@ -101,6 +101,4 @@ public struct FastBufferReader : IDisposable
         for (int i = 0; i < c.Length; i++) c[i] = oneByteChars ? (char)d[i] : BitConverter.ToChar(d.Slice(i * 2));
         s = new string(c);
     }
-
-    public void Dispose() { }
 }

@@ -17,7 +17,6 @@ public class NetworkManager : MonoBehaviour
     public static NetworkManager Singleton { get; private set; }
 
     public bool IsServer { get; private set; }
-    public bool IsHost { get; private set; }
     public bool IsListening { get; private set; }
     public ulong LocalClientId { get; private set; }
     /// <summary>Null until a start, and again after Shutdown, as Unity's.</summary>
@@ -65,7 +64,7 @@ public class NetworkManager : MonoBehaviour
         if (IsListening) return false;
         Singleton = this;
         _transport = t;
-        IsServer = IsHost = host;
+        IsServer = host;
         IsListening = true;
         LocalClientId = host ? ServerClientId : t.LocalId;
         _ids.Clear();
@@ -79,7 +78,7 @@ public class NetworkManager : MonoBehaviour
     {
         _transport?.Dispose();
         _transport = null;
-        IsServer = IsHost = IsListening = false;
+        IsServer = IsListening = false;
         _ids.Clear();
         CustomMessagingManager = null;
     }

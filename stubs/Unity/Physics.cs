@@ -9,7 +9,6 @@ public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 public struct RaycastHit
 {
     public Vector3 point { get; set; }
-    public Vector3 normal { get; set; }
     public float distance { get; set; }
     public Collider collider { get; set; }
 }
@@ -26,8 +25,8 @@ public abstract class Collider : Component
     public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
     {
         hitInfo = default;
-        if (!Physics.Cast(ray.origin, ray.direction, bounds, maxDistance, 0f, out float t, out Vector3 n)) return false;
-        hitInfo = new RaycastHit { point = ray.origin + ray.direction * t, normal = n, distance = t, collider = this };
+        if (!Physics.Cast(ray.origin, ray.direction, bounds, maxDistance, 0f, out float t)) return false;
+        hitInfo = new RaycastHit { point = ray.origin + ray.direction * t, distance = t, collider = this };
         return true;
     }
 }
@@ -69,10 +68,10 @@ public static class Physics
     }
 
     /// <summary>A ray (or a sphere of radius r) swept against a box. A box the cast starts inside is not
-    /// hit, as in Unity. n is the face normal of the box (grown by r).</summary>
-    internal static bool Cast(Vector3 o, Vector3 d, Bounds b, float max, float r, out float t, out Vector3 n)
+    /// hit, as in Unity.</summary>
+    internal static bool Cast(Vector3 o, Vector3 d, Bounds b, float max, float r, out float t)
     {
-        t = 0f; n = default;
+        t = 0f;
         Vector3 mn = b.min - Vector3.one * r, mx = b.max + Vector3.one * r;
         float tIn = float.NegativeInfinity, tOut = float.PositiveInfinity;
         int axis = -1;
@@ -91,8 +90,6 @@ public static class Physics
         }
         if (axis < 0 || tIn < 0f || tIn > tOut || tIn > max) return false;
         t = tIn;
-        float s = At(d, axis) > 0f ? -1f : 1f;
-        n = axis == 0 ? new Vector3(s, 0f, 0f) : axis == 1 ? new Vector3(0f, s, 0f) : new Vector3(0f, 0f, s);
         return true;
     }
 
@@ -115,10 +112,10 @@ public static class Physics
         foreach (Collider c in Live(mask, q))
         {
             Bounds b = c.bounds;
-            if (!Cast(origin, d, b, maxDistance, radius, out float t, out Vector3 n)) continue;
+            if (!Cast(origin, d, b, maxDistance, radius, out float t)) continue;
             // For a sphere the contact is the box point nearest its centre at the hit.
             Vector3 p = radius > 0f ? b.ClosestPoint(origin + d * t) : origin + d * t;
-            hits.Add(new RaycastHit { point = p, normal = n, distance = t, collider = c });
+            hits.Add(new RaycastHit { point = p, distance = t, collider = c });
         }
         return hits;
     }
