@@ -331,8 +331,10 @@ namespace RockyCompanion
                     Release(g, g.GetItemFloorPosition(g.transform.position + Vector3.up * 0.2f));
             }
 
-            // Cleared all at once past 16 entries, not pruned one by one.
-            if (_released.Count > 16) _released.Clear();
+            // Past 16 entries, those older than the second they guard are pruned.
+            if (_released.Count > 16)
+                foreach (ulong id in new List<ulong>(_released.Keys))
+                    if (Time.time - _released[id] >= 1f) _released.Remove(id);
         }
 
         public static void ResetAll()

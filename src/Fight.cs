@@ -131,10 +131,11 @@ internal static class Fight
     /// <summary>New round/session: let everything go where it is.</summary>
     public static void Reset()
     {
-        // Release happens before the reference is cleared so the held enemy's agent drives it
-        // again.
+        // Release happens before the references are cleared so the held and flying enemies'
+        // agents drive them again.
         Release(_held);
         _held = null;
+        foreach (var f in Flights) Release(f.Ai);
         Flights.Clear();
         Slowed.Clear();
         _plan = Plan.None;

@@ -68,12 +68,13 @@ internal sealed class Senses
         // A new enemy or a higher tier is said after a short gap since his last warning;
         // anything else waits for the repeat time.
         var since = Time.time - _lastSaid;
-        // Held-back passes keep _lastTier at the last tier said, so a rise is measured against
-        // what he actually said.
+        // Held-back passes keep _last and _lastTier at the enemy and tier last said, so a new
+        // enemy or a rise is measured against what he actually said.
         if (!(escalated ? since >= 1.5f * Voice.Scale : Time.time >= _repeatAt))
         {
             _next = Time.time + 0.5f;
-            _last = nearest; _lastDist = dist; return;
+            if (nearest == _last) _lastDist = dist;
+            return;
         }
         _last = nearest; _lastDist = dist; _lastTier = tier;
         // Example: warn_mid closing in repeats after 2.5 × 0.7 = 1.75 s, times Voice.Scale; dogs

@@ -24,9 +24,10 @@ internal static class Wav
                 int size = br.ReadInt32();
                 // Reads channels, rate and bit depth, skipping the format tag, byte rate and block
                 // align; any fmt bytes past 16 are skipped.
-                if (id == "fmt ") { br.ReadInt16(); channels = br.ReadInt16(); rate = br.ReadInt32(); br.ReadInt32(); br.ReadInt16(); bits = br.ReadInt16(); if (size > 16) br.ReadBytes(size - 16); }
+                if (id == "fmt ") { br.ReadInt16(); channels = br.ReadInt16(); rate = br.ReadInt32(); br.ReadInt32(); br.ReadInt16(); bits = br.ReadInt16(); if (size > 16) br.ReadBytes(size - 16 + (size & 1)); }
                 else if (id == "data") { data = br.ReadBytes(size); break; }
-                else br.ReadBytes(size);
+                // A chunk of odd size is followed by one pad byte.
+                else br.ReadBytes(size + (size & 1));
             }
             if (data == null || bits != 16) { Plugin.Log.LogError($"Rocky: sound {name} isn't 16-bit PCM."); return null; }
 
