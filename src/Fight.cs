@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx.Logging;
 using GameNetcodeStuff;
 using HarmonyLib;
 using Unity.Netcode;

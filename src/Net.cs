@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using GameNetcodeStuff;
-using HarmonyLib;
 using Unity.Collections;
 using Unity.Netcode;
 using UnityEngine;

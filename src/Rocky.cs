@@ -2,16 +2,9 @@ using System;
 using System.Linq;
 using System.Collections.Generic;
 using GameNetcodeStuff;
-using Unity.Netcode;
 using UnityEngine;
 using UnityEngine.AI;
 using UnityEngine.Audio;
-using BepInEx;
-using BepInEx.Configuration;
-using HarmonyLib;
-using LethalLib.Modules;
-using RockyCompanion;
-using ModMenu;
 
 namespace RockyCompanion
 {

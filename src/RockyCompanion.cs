@@ -1,8 +1,5 @@
 using GameNetcodeStuff;
 using HarmonyLib;
-using LethalLib.Modules;
-using TMPro;
-using UnityEngine;
 
 namespace RockyCompanion;
 

@@ -1,6 +1,5 @@
 using System.Linq;
 using GameNetcodeStuff;
-using HarmonyLib;
 using UnityEngine;
 using UnityEngine.AI;
 

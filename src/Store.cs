@@ -1,7 +1,5 @@
 using System;
 using System.Linq;
-using BepInEx.Configuration;
-using GameNetcodeStuff;
 using HarmonyLib;
 using LethalLib.Modules;
 using UnityEngine;
