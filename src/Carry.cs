@@ -392,8 +392,8 @@ namespace RockyCompanion
             // The elevator call is made only when a flag actually differs from where he is.
             if (g.isInShipRoom != inShip || g.isInElevator != inShip)
             {
-                var f = GameNetworkManager.Instance?.localPlayerController;
-                if (f != null) f.SetItemInElevator(inShip, inShip, g);
+                var me = GameNetworkManager.Instance?.localPlayerController;
+                if (me != null) me.SetItemInElevator(inShip, inShip, g);
             }
         }
 

@@ -62,7 +62,7 @@ internal static class Fend
         if (players.Count == 0) return;
 
         // The names the player has listed to be fended off, read only when needed.
-        HashSet<string> agreed = null;
+        HashSet<string> listed = null;
         foreach (var ai in rm.SpawnedEnemies)
         {
             if (ai == null || ai.isEnemyDead || ai.enemyType == null) continue;
@@ -76,18 +76,18 @@ internal static class Fend
             if (cls == "HoarderBugAI" && ai.currentBehaviourStateIndex != 2) continue; // not at us yet
 
             // Anything not in the list is shouted at only if it's named in the config or fighting killable ones is on.
-            var unkillable = !Unkillable.TryGetValue(cls, out var spec);
-            if (unkillable)
+            var killable = !Unkillable.TryGetValue(cls, out var stun);
+            if (killable)
             {
                 // Built at most once per pass and only if such an enemy gets this far; matching
                 // ignores case and blank entries are dropped, so "Thumper, ,Bunker Spider" gives
                 // two names.
-                agreed ??= new(Plugin.FendOffNames.Value.Split(',')
+                listed ??= new(Plugin.FendOffNames.Value.Split(',')
                     .Select(s => s.Trim()).Where(s => s.Length > 0), System.StringComparer.OrdinalIgnoreCase);
                 // A name from the config bypasses both FightKillable and the killable cooldown.
-                if (!agreed.Contains(ai.enemyType.enemyName)
+                if (!listed.Contains(ai.enemyType.enemyName)
                     && (!Plugin.FightKillable.Value || Time.time < _nextKillable)) continue;
-                spec = cls == "HoarderBugAI"
+                stun = cls == "HoarderBugAI"
                     ? 2f
                     : 4f;
             }
@@ -109,10 +109,10 @@ internal static class Fend
                 continue;
             // The config cooldown is floored at 3 s: a setting of 1 still waits 3 s.
             _nextShout = Time.time + Mathf.Max(3f, Plugin.FendCooldown.Value);
-            if (unkillable) _nextKillable = Time.time + Mathf.Max(3f, Plugin.FendCooldown.Value);
-            Plugin.Log.LogInfo($"Rocky: shouts at {ai.enemyType.enemyName} ({spec:0} s stun).");
+            if (killable) _nextKillable = Time.time + Mathf.Max(3f, Plugin.FendCooldown.Value);
+            Plugin.Log.LogInfo($"Rocky: shouts at {ai.enemyType.enemyName} ({stun:0} s stun).");
             rm.PlayAudibleNoise(me, 25f, 0.8f);
-            Net.Shout(ai.NetworkObjectId, spec);
+            Net.Shout(ai.NetworkObjectId, stun);
             // If the stun didn't take, try again soon rather than waiting out the cooldown.
             if (ai.stunNormalizedTimer <= 0)
             {
@@ -120,7 +120,7 @@ internal static class Fend
                 // Clearing _nextKillable lets an unlisted enemy be tried again on the retry as
                 // well.
                 _nextShout = Time.time + 0.5f;
-                if (unkillable) _nextKillable = 0;
+                if (killable) _nextKillable = 0;
             }
             // One shout per pass, at the first enemy that qualifies.
             break;

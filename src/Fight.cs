@@ -119,7 +119,7 @@ internal static class Fight
     private static readonly Dictionary<ulong, float> NextCharge = new();
     private static readonly Dictionary<ulong, float> NextNut = new();
     private static readonly Dictionary<ulong, float> NextLure = new();
-    private static readonly Dictionary<ulong, float> Given = new();
+    private static readonly Dictionary<ulong, float> LeftAlone = new();
 
     /// <summary>Whether he has an enemy in his hands.</summary>
     public static bool Holding => _held != null;
@@ -144,7 +144,7 @@ internal static class Fight
         NextCharge.Clear();
         NextNut.Clear();
         NextLure.Clear();
-        Given.Clear();
+        LeftAlone.Clear();
     }
 
     private static EnemyAI Find(ulong id)
@@ -420,7 +420,7 @@ internal static class Fight
         if (_plan == Plan.None) return;
         Plugin.Log.LogInfo($"Rocky: drops the plan ({_plan} {_ai?.enemyType?.enemyName}): {why}.");
         // Short cooldown so he doesn't chase the thing he failed on again at once.
-        if (_ai != null) Given[_ai.NetworkObjectId] = Time.time + 6f;
+        if (_ai != null) LeftAlone[_ai.NetworkObjectId] = Time.time + 6f;
         // Only the host sends the release, and only when the aborted plan's target is the one in
         // his hands.
         if (_held != null && _ai == _held && Net.IsHost)
@@ -503,7 +503,7 @@ internal static class Fight
             if (ai == null || ai.isEnemyDead || ai.enemyType == null || IsHeldOrFlying(ai)) continue;
             // Only enemies on the same side of the -80 m height line as Rocky are considered.
             if ((ai.transform.position.y < -80f) != below) continue;
-            if (!Ready(Given, ai)) continue;
+            if (!Ready(LeftAlone, ai)) continue;
             float d = Vector3.Distance(ai.transform.position, me);
             if (d > 36f) continue;
 
@@ -778,7 +778,7 @@ internal static class Fight
         {
             Plugin.Log.LogInfo("Rocky: someone is where it would land; he puts it down instead.");
             Net.SendFight(new Msg { Op = Op.Hold, Id = _ai.NetworkObjectId, On = false });
-            Given[_ai.NetworkObjectId] = Time.time + 4f;
+            LeftAlone[_ai.NetworkObjectId] = Time.time + 4f;
             _plan = Plan.None;
             _ai = null;
             return;
@@ -792,7 +792,7 @@ internal static class Fight
             $" ({Vector3.Distance(Flat(hand), Flat(landAt)):0.0} m, drop {hand.y - landAt.y:0.0} m, {dur:0.00} s).");
         r.Toss();
         Net.SendFight(new Msg { Op = Op.Fly, Id = _ai.NetworkObjectId, A = dur, End = (byte)end, Pts = path });
-        Given[_ai.NetworkObjectId] = Time.time + 5f;
+        LeftAlone[_ai.NetworkObjectId] = Time.time + 5f;
         _plan = Plan.None;
         _ai = null;
     }
@@ -950,16 +950,16 @@ internal static class Fight
             }
             if (mine != null)
             {
-                var base_ = mine.transform.position;
-                var stand = Flat(me - base_);
+                var mp = mine.transform.position;
+                var stand = Flat(me - mp);
                 stand = stand.sqrMagnitude > 0.01f ? stand.normalized : -Flat(r.transform.forward).normalized;
                 // The mine toss is thrown from about 7 m away on his own side of the mine. The
                 // stand point must stay more than 6.2 m from it after snapping to the navmesh, and
                 // more than 2 m from any player.
-                if (NavMesh.SamplePosition(base_ + stand * 7f, out var ns, 2f, -1) && Vector3.Distance(ns.position, base_) > 6.2f &&
+                if (NavMesh.SamplePosition(mp + stand * 7f, out var ns, 2f, -1) && Vector3.Distance(ns.position, mp) > 6.2f &&
                     NearestCrew(crew, ns.position) > 2f)
                 {
-                    toss = new Toss { End = End.Mine, What = "landmine", Stand = ns.position, Aim = base_ + Vector3.up * 0.1f, Mine = mine };
+                    toss = new Toss { End = End.Mine, What = "landmine", Stand = ns.position, Aim = mp + Vector3.up * 0.1f, Mine = mine };
                     return true;
                 }
             }
@@ -1075,7 +1075,7 @@ internal static class Fight
             Plugin.Log.LogInfo("Rocky: trips the Thumper (it skids as if it hit a wall, 1.5 s stumble).");
             Net.SendFight(new Msg { Op = Op.Skid, Id = _ai.NetworkObjectId });
             Net.SendFight(new Msg { Op = Op.Stun, Id = _ai.NetworkObjectId, A = 1.5f });
-            Given[_ai.NetworkObjectId] = Time.time + 1.5f;
+            LeftAlone[_ai.NetworkObjectId] = Time.time + 1.5f;
             _plan = Plan.None;
             _ai = null;
             return true;
@@ -1291,8 +1291,8 @@ internal static class Fight
     private static void WatchMine()
     {
         if (_mineWatch == null) return;
-        var (which, mine, until) = _mineWatch.Value;
-        if (which == null || which.isEnemyDead || mine == null || mine.hasExploded || Time.time > until || !Plugin.KeeperMines.Value)
+        var (giant, mine, until) = _mineWatch.Value;
+        if (giant == null || giant.isEnemyDead || mine == null || mine.hasExploded || Time.time > until || !Plugin.KeeperMines.Value)
         {
             _mineWatch = null;
             return;
@@ -1300,7 +1300,7 @@ internal static class Fight
         var mp = mine.transform.position;
         // The mine goes off only when the Keeper is within 2.5 m of it on the ground plane, no
         // player is within 7 m, and Rocky himself is at least 6.5 m away.
-        if (Vector3.Distance(Flat(which.transform.position), Flat(mp)) > 2.5f) return;   // not on it yet
+        if (Vector3.Distance(Flat(giant.transform.position), Flat(mp)) > 2.5f) return;   // not on it yet
         // not with the crew close to it
         if (NearestCrew(Crew(), mp) < 7f) return;
         var me = Rocky.Instance;

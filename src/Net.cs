@@ -255,26 +255,26 @@ internal static class Net
         if (Tactics.DogsNear && word != "danger" && word != "sleep") return;
         // One random variant is picked here and sent with the word, so every machine plays the
         // same one.
-        int var = UnityEngine.Random.Range(0, int.MaxValue);
+        int variant = UnityEngine.Random.Range(0, int.MaxValue);
         // Checked before sending, so a refused word reaches no one.
-        if (!Voice.Allow(word, kind, var)) return;
+        if (!Voice.Allow(word, kind, variant)) return;
         var targets = nm.ConnectedClientsIds.Where(c => c != NetworkManager.ServerClientId).ToList();
         if (targets.Count > 0)
             using (var w = new FastBufferWriter(64, Allocator.Temp))
             {
                 w.WriteValueSafe(word);
-                w.WriteValueSafe(var);
+                w.WriteValueSafe(variant);
                 nm.CustomMessagingManager.SendNamedMessage(MsgSay, targets, w, NetworkDelivery.ReliableSequenced);
             }
         // The host is not in targets, so it speaks locally.
-        Rocky.Instance?.Speak(word, var, false);
+        Rocky.Instance?.Speak(word, variant, false);
     }
 
     static void OnSay(ulong sender, FastBufferReader r)
     {
-        r.ReadValueSafe(out string w);
-        r.ReadValueSafe(out int var);
-        Rocky.Instance?.Speak(w, var, false);
+        r.ReadValueSafe(out string word);
+        r.ReadValueSafe(out int variant);
+        Rocky.Instance?.Speak(word, variant, false);
     }
 
     // ---- shouts --------------------------------------------------------------

@@ -267,8 +267,8 @@ namespace RockyCompanion
             }
 
             // His senses and the ghost check run only while the ship is down.
-            bool shipRoom = sor.shipHasLanded && !sor.inShipPhase;
-            if (IsAwake && shipRoom)
+            bool shipDown = sor.shipHasLanded && !sor.inShipPhase;
+            if (IsAwake && shipDown)
             {
                 _senses.Update(this);
                 Fend.LocalGhost(this);
@@ -308,9 +308,9 @@ namespace RockyCompanion
             // How high he rears this frame. He rears fully while shouting or
             // tossed, a little for a bump, and partly while holding a fight. It
             // eases up and down so it doesn't twitch.
-            bool hurting = Time.time < _rearUntil;
-            bool contact = Time.time < _bumpUntil;
-            float targetRear = hurting ? 1f : contact ? 0.4f : Fight.Holding ? 0.55f : 0f;
+            bool rearing = Time.time < _rearUntil;
+            bool bumping = Time.time < _bumpUntil;
+            float targetRear = rearing ? 1f : bumping ? 0.4f : Fight.Holding ? 0.55f : 0f;
             // He rises at 5 per second and settles at 2. A full rear takes 0.2 s to reach and 0.5
             // s to drop.
             _rear = Mathf.MoveTowards(_rear, targetRear,
@@ -645,14 +645,14 @@ namespace RockyCompanion
             float top = float.MinValue;
             foreach (Renderer r in model.GetComponentsInChildren<Renderer>())
             {
-                bool local = false;
+                bool onLeg = false;
                 // A renderer under any leg bone, up to the model root, belongs to the legs and is
                 // left out.
                 for (Transform t = r.transform; t != null && t != model.transform; t = t.parent)
                 {
-                    if (rig.Contains(t)) { local = true; break; }
+                    if (rig.Contains(t)) { onLeg = true; break; }
                 }
-                if (!local && !(r is SkinnedMeshRenderer))
+                if (!onLeg && !(r is SkinnedMeshRenderer))
                 {
                     top = Mathf.Max(top, r.bounds.max.y);
                 }
@@ -1477,7 +1477,7 @@ namespace RockyCompanion
             // If nothing passes, he sleeps at the room's centre on the floor.
             Vector3 best = new Vector3(room.center.x, GroundY(room.center, floor), room.center.z);
             float bestScore = float.MinValue;
-            int underHaze = 0, blocked = 0;
+            int offFloor = 0, blocked = 0;
             // The room is sampled every 0.25 m, keeping 0.5 m in from its walls.
             for (float x = room.min.x + 0.5f; x <= room.max.x - 0.5f; x += 0.25f)
             {
@@ -1485,9 +1485,9 @@ namespace RockyCompanion
                 {
                     if (!Physics.Raycast(new Vector3(x, floor + 1.2f, z), Vector3.down,
                         out RaycastHit hit, 2f, mask, QueryTriggerInteraction.Ignore))
-                    { underHaze++; continue; }
+                    { offFloor++; continue; }
                     // Hits more than 0.6 m from the room's floor height are not floor.
-                    if (Mathf.Abs(hit.point.y - floor) > 0.6f) { underHaze++; continue; }   // not the floor (over a deck edge)
+                    if (Mathf.Abs(hit.point.y - floor) > 0.6f) { offFloor++; continue; }   // not the floor (over a deck edge)
                     Vector3 p = hit.point;
                     if (Physics.CheckBox(p + Vector3.up * 0.55f, new Vector3(clear, 0.4f, clear),
                         Quaternion.identity, mask, QueryTriggerInteraction.Ignore))
@@ -1500,24 +1500,24 @@ namespace RockyCompanion
                     foreach (Vector3 n in near) blocker = Mathf.Min(blocker, Flat(n - p).magnitude - 0.6f);
 
                     // A wall or two beside him counts in the spot's favour.
-                    int near3 = 0;
+                    int walls = 0;
                     foreach (Vector3 dir in new[] { Vector3.forward, Vector3.back, Vector3.left, Vector3.right })
-                        if (Physics.Raycast(p + Vector3.up * 0.4f, dir, clear + 0.45f, mask, QueryTriggerInteraction.Ignore)) near3++;
+                        if (Physics.Raycast(p + Vector3.up * 0.4f, dir, clear + 0.45f, mask, QueryTriggerInteraction.Ignore)) walls++;
 
                     // The score tops out at 2 × 2.2 + 0.6 × 2 = 5.6. Ties keep the first spot
                     // found.
-                    float score = 2f * Mathf.Min(blocker, 2.2f) + 0.6f * Mathf.Min(near3, 2);
+                    float score = 2f * Mathf.Min(blocker, 2.2f) + 0.6f * Mathf.Min(walls, 2);
                     if (score > bestScore) { bestScore = score; best = p; }
                 }
             }
             if (bestScore == float.MinValue)
             {
                 // Nothing fit, so he sleeps in the middle of the room.
-                Plugin.Log.LogWarning($"Rocky: no clear sleep spot in the ship ({underHaze} spots off the floor, {blocked} blocked, room {room.min} to {room.max}); using its middle.");
+                Plugin.Log.LogWarning($"Rocky: no clear sleep spot in the ship ({offFloor} spots off the floor, {blocked} blocked, room {room.min} to {room.max}); using its middle.");
             }
             else
             {
-                Plugin.Log.LogInfo($"Rocky: sleep spot score {bestScore:0.00} ({underHaze} off the floor, {blocked} blocked, {blockers.Count} interactables).");
+                Plugin.Log.LogInfo($"Rocky: sleep spot score {bestScore:0.00} ({offFloor} off the floor, {blocked} blocked, {blockers.Count} interactables).");
             }
             return best;
         }

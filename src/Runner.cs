@@ -45,9 +45,9 @@ internal class Runner : MonoBehaviour
 
     internal static string SpawnEnemy(PlayerControllerB player)
     {
-        var round = RoundManager.Instance;
-        var startOfRound = StartOfRound.Instance;
-        if (round == null || startOfRound == null || startOfRound.inShipPhase || !startOfRound.shipHasLanded)
+        var rm = RoundManager.Instance;
+        var round = StartOfRound.Instance;
+        if (rm == null || round == null || round.inShipPhase || !round.shipHasLanded)
         {
             Plugin.Log.LogWarning("Rocky spawn: land first.");
             return null;
@@ -62,8 +62,8 @@ internal class Runner : MonoBehaviour
         // player.
         var ahead = Vector3.ProjectOnPlane(player.transform.forward, Vector3.up).normalized;
         // Searches within 4 m of the point 7 m ahead for a navmesh spot.
-        var spot = round.GetNavMeshPosition(player.transform.position + ahead * 7f, default(NavMeshHit), 4f, -1);
-        if (!round.GotNavMeshPositionResult)
+        var spot = rm.GetNavMeshPosition(player.transform.position + ahead * 7f, default(NavMeshHit), 4f, -1);
+        if (!rm.GotNavMeshPositionResult)
         {
             Plugin.Log.LogWarning("Rocky spawn: no floor 7 m ahead.");
             if (HUDManager.Instance != null) HUDManager.Instance.DisplayTip("Rocky", "No floor 7 m ahead. Face open floor and try again.");
@@ -71,7 +71,7 @@ internal class Runner : MonoBehaviour
         }
         // Only the yaw of the reversed direction is used, so the enemy spawns facing back toward
         // the player.
-        round.SpawnEnemyGameObject(spot, Quaternion.LookRotation(-ahead).eulerAngles.y, -1, type);
+        rm.SpawnEnemyGameObject(spot, Quaternion.LookRotation(-ahead).eulerAngles.y, -1, type);
         Plugin.Log.LogInfo($"Rocky: {TestEnemy} spawned at {spot} (Mod Menu).");
         return "spawned a Coil-head";
     }

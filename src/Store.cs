@@ -142,16 +142,16 @@ internal static class Store
         confirm.itemCost = price;
         confirm.playSyncedClip = yes.result != null ? yes.result.playSyncedClip : -1;
 
-        var bundle = _buy = ScriptableObject.CreateInstance<TerminalNode>();
-        bundle.name = "RockyBuy";
-        bundle.clearPreviousText = true;
-        bundle.displayText = "You have requested to order Rocky. Total cost of item: [totalCost].\n\nPlease CONFIRM or DENY.\n\n";
-        bundle.shipUnlockableID = index;
-        bundle.isConfirmationNode = true; // footer "confirm or deny"
-        bundle.overrideOptions = true;
-        bundle.itemCost = price;
+        var buy = _buy = ScriptableObject.CreateInstance<TerminalNode>();
+        buy.name = "RockyBuy";
+        buy.clearPreviousText = true;
+        buy.displayText = "You have requested to order Rocky. Total cost of item: [totalCost].\n\nPlease CONFIRM or DENY.\n\n";
+        buy.shipUnlockableID = index;
+        buy.isConfirmationNode = true; // footer "confirm or deny"
+        buy.overrideOptions = true;
+        buy.itemCost = price;
         // Deny goes to the source's own deny result.
-        bundle.terminalOptions = new[] { new CompatibleNoun(yes.noun, confirm), new CompatibleNoun(no.noun, no.result) };
+        buy.terminalOptions = new[] { new CompatibleNoun(yes.noun, confirm), new CompatibleNoun(no.noun, no.result) };
         Plugin.Log.LogInfo($"Rocky: terminal: built buy node from {source.name}.");
         return _buy;
     }

@@ -53,7 +53,7 @@ internal static class Voice
     /// The host's gate before a word goes to everyone. The share of chatter that passes is decided
     /// from the variant number that is sent with the word, so the decision is the same on every machine.
     /// </summary>
-    internal static bool Allow(string word, Kind kind, int var)
+    internal static bool Allow(string word, Kind kind, int variant)
     {
         switch (kind)
         {
@@ -67,8 +67,8 @@ internal static class Voice
                 return true;
             default:
                 if (Time.time < _chatterAt) return false;
-                // var is spread evenly over 0..int.MaxValue, so this passes the Rate share of words.
-                return (var & 0xFFFF) / 65536f < Rate;
+                // variant is spread evenly over 0..int.MaxValue, so this passes the Rate share of words.
+                return (variant & 0xFFFF) / 65536f < Rate;
         }
     }
 
