@@ -366,7 +366,7 @@ namespace RockyCompanion
 
             // Two small items sit side by side across his shell; a single or two-handed one sits centred.
             float yaw = r.transform.eulerAngles.y;
-            float sway = (total <= 1 || Cost(g) == 2) ? 0f : (slot == 0 ? -1f : 1f);
+            float sway = (total <= 1 || Cost(g) == Capacity) ? 0f : (slot == 0 ? -1f : 1f);
             // At Size 0.75 each item sits 0.17 to one side of the centre. At Size 1.5 it sits
             // 0.34.
             Vector3 top = r.ShellTop + r.transform.right * (sway * 0.17f * r.Size / 0.75f);

@@ -216,8 +216,7 @@ internal static class Fight
                 // that is where its AI state is driven.
                 if (ai is CrawlerAI c && c.IsOwner)
                 {
-                    ref var s = ref CrawlerSpeed(c);
-                    s *= 0.2f;
+                    CrawlerSpeed(c) *= 0.2f;
                 }
                 break;
             case Op.Slow:
@@ -456,8 +455,8 @@ internal static class Fight
             // Time limits: Lure 20 s, Cling 14 s, every other plan 12 s. The leash measures
             // Rocky's distance from the player he follows: 25 m for Lure and Cling, 20 m
             // otherwise.
-            float limit = _plan == Plan.Lure ? 20f : _plan == Plan.Cling ? 14f : 12f;
-            float leash = _plan == Plan.Lure || _plan == Plan.Cling ? 25f : 20f;
+            float limit = _plan == Plan.Lure ? LureLimit : _plan == Plan.Cling ? 14f : PlanLimit;
+            float leash = _plan == Plan.Lure || _plan == Plan.Cling ? LureLeash : Leash;
             if (_ai == null || _ai.isEnemyDead) { Abort("it's gone"); return false; }
             if (Time.time - _since > limit) { Abort($"{limit:0} s"); return false; }
             if (d > leash) { Abort($"{d:0} m from {p.playerUsername}"); return false; }
@@ -547,7 +546,7 @@ internal static class Fight
             {
                 s = 100f + d;
                 pl = Plan.Charge;
-                why = $"charges the angry Bracken";
+                why = "charges the angry Bracken";
             }
             // ---- the Coil-head standing still within reach ----
             else if (ai is SpringManAI && ai.currentBehaviourStateIndex == 1 &&
@@ -687,7 +686,7 @@ internal static class Fight
         return d < 20f || (closing && d < 30f);
     }
 
-    // ---------- op 1: Grab ----------
+    // ---------- Grab ----------
 
     /// <summary>
     /// Walk to it and pick it up once it's within reach; bail if he stops getting closer or
@@ -727,7 +726,7 @@ internal static class Fight
         return true;
     }
 
-    // ---------- op 2: Carry ----------
+    // ---------- Carry ----------
 
     /// <summary>Walk to the stopping point he judged on the ground, turn to it, then launch his arc.</summary>
     private static bool DoCarry(Rocky r, PlayerControllerB p, float dt)
@@ -1049,7 +1048,7 @@ internal static class Fight
         return true;
     }
 
-    // ---------- op 3: Dart (the Thumper) ----------
+    // ---------- Dart (the Thumper) ----------
 
     /// <summary>Stand where the crawl leads to, let it walk into him; stop the moment it stops chasing.</summary>
     private static bool DoDart(Rocky r, float dt)
@@ -1088,7 +1087,7 @@ internal static class Fight
         return true;
     }
 
-    // ---------- op 4: Charge (the Bracken) ----------
+    // ---------- Charge (the Bracken) ----------
 
     private static bool DoCharge(Rocky r, float dt)
     {
@@ -1116,7 +1115,7 @@ internal static class Fight
         return true;
     }
 
-    // ---------- op 5: Lure (the Forest Keeper) ----------
+    // ---------- Lure (the Forest Keeper) ----------
 
     /// <summary>
     /// Pick where to drum from: just past a landmine he can lead it onto, else a spot away from
@@ -1154,14 +1153,14 @@ internal static class Fight
         centre /= Mathf.Max(1, crew.Count);
         // Between 12 and 30 m from the Keeper, within 23 m of the player, as far from the crew as
         // he can get and on the Keeper's side away from them.
-        for (float d0 = PlanLimit; d0 <= 24f; d0 += 6f)
+        for (float d0 = 12f; d0 <= 24f; d0 += 6f)
         {
             for (int k = 0; k < 16; k++)
             {
                 var a = me + Quaternion.Euler(0f, k * 22.5f, 0f) * Vector3.forward * d0;
                 if (!NavMesh.SamplePosition(a, out var n, 3f, -1)) continue;
                 float dk = Vector3.Distance(n.position, at);
-                if (dk < PlanLimit || dk > 30f || Vector3.Distance(n.position, me) > 23f) continue;
+                if (dk < 12f || dk > 30f || Vector3.Distance(n.position, me) > 23f) continue;
                 // The score is the nearest player's distance plus a tenth of the angle between the
                 // spot and the crew, seen from the Keeper. For example, 15 m from the crew at 120
                 // degrees scores 27. The result must beat 0 to count.
@@ -1229,7 +1228,7 @@ internal static class Fight
         return true;
     }
 
-    // ---------- op 6: Cling (the Forest Keeper's ankle) ----------
+    // ---------- Cling (the Forest Keeper's ankle) ----------
 
     private static bool DoCling(Rocky r, float dt)
     {

@@ -354,7 +354,7 @@ internal sealed class Legs
             Vector3 knee = hip + outward * spread;
             knee.y = hip.y - Mathf.Sqrt(Mathf.Max(0f, leg.L1 * leg.L1 - spread * spread));
             // Shin points 28° back from sideways toward the body.
-            Vector3 shin = (across * Mathf.Cos(0.4886922f) - outward * Mathf.Sin(0.4886922f)).normalized;
+            Vector3 shin = (across * Mathf.Cos(28f * Mathf.Deg2Rad) - outward * Mathf.Sin(28f * Mathf.Deg2Rad)).normalized;
             Vector3 foot = Ground(knee + shin * leg.L2, _root.position.y);
             foot.y += 0.03f;
             // Knee direction as pole, weighted by fold.

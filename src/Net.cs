@@ -190,7 +190,7 @@ internal static class Net
     {
         // The host skips the network and passes its own id, 0.
         if (IsHost) { Rocky.Instance?.HostInteract(0, act); return; }
-        Send(MsgInteract, 0, w => { byte a = (byte)act; w.WriteValueSafe(a); });
+        Send(MsgInteract, 0, w => w.WriteValueSafe((byte)act));
     }
 
     /// <summary>
@@ -199,7 +199,7 @@ internal static class Net
     public static void RequestCarry(CarryOp op, ulong id)
     {
         if (IsHost) { Carry.HostRequest(0, op, id); return; }
-        Send(MsgCarry, 0, w => { byte a = (byte)op; w.WriteValueSafe(a); w.WriteValueSafe(id); });
+        Send(MsgCarry, 0, w => { w.WriteValueSafe((byte)op); w.WriteValueSafe(id); });
     }
 
     /// <summary>
@@ -224,12 +224,9 @@ internal static class Net
     {
         Send(MsgConfig, to, w =>
         {
-            int p = Plugin.Price.Value;
-            w.WriteValueSafe(p);
-            float f = Plugin.SoundFrequency.Value;
-            w.WriteValueSafe(f);
-            bool c = Plugin.CarryItems.Value;
-            w.WriteValueSafe(c);
+            w.WriteValueSafe(Plugin.Price.Value);
+            w.WriteValueSafe(Plugin.SoundFrequency.Value);
+            w.WriteValueSafe(Plugin.CarryItems.Value);
         });
     }
 
@@ -312,8 +309,7 @@ internal static class Net
         if (targets.Count > 0)
             using (var w = new FastBufferWriter(64, Allocator.Temp, 4096))
             {
-                byte op = (byte)m.Op;
-                w.WriteValueSafe(op);
+                w.WriteValueSafe((byte)m.Op);
                 w.WriteValueSafe(m.Id);
                 w.WriteValueSafe(m.On);
                 w.WriteValueSafe(m.A);
@@ -322,8 +318,7 @@ internal static class Net
                 w.WriteValueSafe(m.V);
                 int n = m.Pts != null ? m.Pts.Length : 0;
                 // The count is written as a ushort.
-                ushort n16 = (ushort)n;
-                w.WriteValueSafe(n16);
+                w.WriteValueSafe((ushort)n);
                 for (int i = 0; i < n; i++) w.WriteValueSafe(m.Pts[i]);
                 nm.CustomMessagingManager.SendNamedMessage(
                     MsgFight, targets, w, NetworkDelivery.ReliableFragmentedSequenced);

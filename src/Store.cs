@@ -61,7 +61,7 @@ internal static class Store
         // Remembered even before registration, so BuyNode quotes it. A negative price becomes 0.
         _price = Mathf.Max(0, price);
         if (_unlockable == null) return;
-        try { Unlockables.UpdateUnlockablePrice(_unlockable, Mathf.Max(0, price)); }
+        try { Unlockables.UpdateUnlockablePrice(_unlockable, _price); }
         catch (Exception e) { Plugin.Log.LogWarning("Rocky: couldn't set the price: " + e.Message); }
     }
 
